@@ -1,0 +1,4 @@
+namespace Net.Pkcs11Interop.LowLevelAPI81
+{
+   
+}
