@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using pkiCommand;
-using _a;
+using _LoginApi = _a._LoginApi;
 using System.Net.NetworkInformation;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
@@ -413,7 +413,7 @@ public class Pkcs11RsaDigestSigner : Org.BouncyCastle.Crypto.ISigner
 
     public void BlockUpdate(ReadOnlySpan<byte> input)
     {
-        digest.BlockUpdate(input);
+        digest.BlockUpdate(input.ToArray(), 0, input.Length);
     }
 
     /// <summary>

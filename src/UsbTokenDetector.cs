@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using PKISigning.Logs;
+using PKISigning;
 using PKISigning.Views;
 
 /// <summary>
@@ -41,11 +41,11 @@ public static class UsbTokenDetector
         {
             if (File.Exists(candidate))
             {
-                _Track.WriteLogS($"Found ePass library at: {candidate}");
+                logs.PrintLog($"Found ePass library at: {candidate}");
                 return candidate;
             }
         }
-        _Track.WriteLogS("No default ePass library found in standard locations.");
+        logs.PrintLog("No default ePass library found in standard locations.");
         return null;
     }
 
@@ -61,7 +61,7 @@ public static class UsbTokenDetector
 
             if (string.IsNullOrWhiteSpace(lsusbOutput))
             {
-                _Track.WriteLogF("lsusb output empty (not Linux or lsusb not installed).");
+                logs.Printerrorlog("lsusb output empty (not Linux or lsusb not installed).");
                 return null;
             }
 
@@ -81,24 +81,24 @@ public static class UsbTokenDetector
 
             if (ContainsUsbId(lsusbOutput, EPASS_USB_ID_1) || ContainsUsbId(lsusbOutput, EPASS_USB_ID_2))
             {
-                _Track.WriteLogS("ePass USB detected.");
+                logs.PrintLog("ePass USB detected.");
                 string defaultEpassLib = GetDefaultEpassLib();
                 return ResolveTokenLib(KEY_EPASS, GetMapValue(map, KEY_EPASS), defaultEpassLib, allowBrowseIfMissing, filePath);
             }
 
             if (ContainsUsbId(lsusbOutput, MTOKEN_USB_ID))
             {
-                _Track.WriteLogS("mToken USB detected.");
+                logs.PrintLog("mToken USB detected.");
                 return ResolveMTokenLib(GetMapValue(map, KEY_MTOKEN), allowBrowseIfMissing, filePath);
             }
 
-            _Track.WriteLogF("No supported USB token detected.");
+            logs.Printerrorlog("No supported USB token detected.");
             return null;
         }
         catch (Exception ex)
         {
-            _Track.WriteLogF("Exception occurred: " + ex.Message);
-            _Track.WriteLogF("Stack trace: " + ex.StackTrace);
+            logs.Printerrorlog("Exception occurred: " + ex.Message);
+            logs.Printerrorlog("Stack trace: " + ex.StackTrace);
             return null;
         }
     }
@@ -138,12 +138,12 @@ public static class UsbTokenDetector
         // When both libraries are installed, the 64-bit one wins and is saved as the mapping.
         if (lib64Exists && lib32Exists)
         {
-            _Track.WriteLogS("mtoken Both 64-bit and 32-bit libraries found.");
-            _Track.WriteLogS("  64-bit: /opt/CryptoID/x64/lib/libcryptoid_pkcs11.so");
-            _Track.WriteLogS("  32-bit: /opt/CryptoIDATools/bin/lib/libcryptoid_pkcs11.so");
+            logs.PrintLog("mtoken Both 64-bit and 32-bit libraries found.");
+            logs.PrintLog("  64-bit: /opt/CryptoID/x64/lib/libcryptoid_pkcs11.so");
+            logs.PrintLog("  32-bit: /opt/CryptoIDATools/bin/lib/libcryptoid_pkcs11.so");
 
             pkiCommand.pkisupport.sofilepath = DEFAULT_MTOKEN_LIB_64;
-            _Track.WriteLogS($"mtoken Using 64-bit path: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"mtoken Using 64-bit path: {pkiCommand.pkisupport.sofilepath}");
             UpdateDriverMapping(filePath, KEY_MTOKEN, DEFAULT_MTOKEN_LIB_64);
             return pkiCommand.pkisupport.sofilepath;
         }
@@ -151,7 +151,7 @@ public static class UsbTokenDetector
         if (lib64Exists)
         {
             pkiCommand.pkisupport.sofilepath = DEFAULT_MTOKEN_LIB_64;
-            _Track.WriteLogS($"mtoken PKCS#11 found at 64-bit path: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"mtoken PKCS#11 found at 64-bit path: {pkiCommand.pkisupport.sofilepath}");
             UpdateDriverMapping(filePath, KEY_MTOKEN, DEFAULT_MTOKEN_LIB_64);
             return pkiCommand.pkisupport.sofilepath;
         }
@@ -159,7 +159,7 @@ public static class UsbTokenDetector
         if (lib32Exists)
         {
             pkiCommand.pkisupport.sofilepath = DEFAULT_MTOKEN_LIB_32;
-            _Track.WriteLogS($"mtoken PKCS#11 found at 32-bit path: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"mtoken PKCS#11 found at 32-bit path: {pkiCommand.pkisupport.sofilepath}");
             UpdateDriverMapping(filePath, KEY_MTOKEN, DEFAULT_MTOKEN_LIB_32);
             return pkiCommand.pkisupport.sofilepath;
         }
@@ -167,26 +167,26 @@ public static class UsbTokenDetector
         // The shared path is cleared before any prompt, so a cancelled dialog leaves no stale
         // library from an earlier token.
         pkiCommand.pkisupport.sofilepath = null;
-        _Track.WriteLogS("mtoken driver/library not installed at either path:");
-        _Track.WriteLogS("  64-bit: /opt/CryptoID/x64/lib/libcryptoid_pkcs11.so");
-        _Track.WriteLogS("  32-bit: /opt/CryptoIDATools/bin/lib/libcryptoid_pkcs11.so");
+        logs.PrintLog("mtoken driver/library not installed at either path:");
+        logs.PrintLog("  64-bit: /opt/CryptoID/x64/lib/libcryptoid_pkcs11.so");
+        logs.PrintLog("  32-bit: /opt/CryptoIDATools/bin/lib/libcryptoid_pkcs11.so");
 
         if (!allowBrowseIfMissing)
         {
             return null;
         }
 
-        _Track.WriteLogS("Browsing is enabled. Prompting user to select PKCS#11 library...");
+        logs.PrintLog("Browsing is enabled. Prompting user to select PKCS#11 library...");
         string selectedPath = frmSelectCertificate.SelectPkcs11LibPath();
         if (!string.IsNullOrWhiteSpace(selectedPath) && File.Exists(selectedPath))
         {
             pkiCommand.pkisupport.sofilepath = selectedPath;
             UpdateDriverMapping(filePath, KEY_MTOKEN, selectedPath);
-            _Track.WriteLogS($"mtoken path saved: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"mtoken path saved: {pkiCommand.pkisupport.sofilepath}");
             return pkiCommand.pkisupport.sofilepath;
         }
 
-        _Track.WriteLogS("User did not select a valid PKCS#11 library.");
+        logs.PrintLog("User did not select a valid PKCS#11 library.");
         return null;
     }
 
@@ -199,37 +199,37 @@ public static class UsbTokenDetector
         if (!string.IsNullOrWhiteSpace(configuredPath) && File.Exists(configuredPath))
         {
             pkiCommand.pkisupport.sofilepath = configuredPath;
-            _Track.WriteLogS($"{tokenKey} PKCS#11 found from driver.txt: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"{tokenKey} PKCS#11 found from driver.txt: {pkiCommand.pkisupport.sofilepath}");
             return pkiCommand.pkisupport.sofilepath;
         }
 
         if (!string.IsNullOrWhiteSpace(defaultPath) && File.Exists(defaultPath))
         {
             pkiCommand.pkisupport.sofilepath = defaultPath;
-            _Track.WriteLogS($"{tokenKey} PKCS#11 found at default path: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"{tokenKey} PKCS#11 found at default path: {pkiCommand.pkisupport.sofilepath}");
             UpdateDriverMapping(filePath, tokenKey, defaultPath);
             return pkiCommand.pkisupport.sofilepath;
         }
 
         pkiCommand.pkisupport.sofilepath = null;
-        _Track.WriteLogS($"{tokenKey} driver/library not installed. No dialog will be shown.");
+        logs.PrintLog($"{tokenKey} driver/library not installed. No dialog will be shown.");
 
         if (!allowBrowseIfMissing)
         {
             return null;
         }
 
-        _Track.WriteLogS("Browsing is enabled. Prompting user to select PKCS#11 library...");
+        logs.PrintLog("Browsing is enabled. Prompting user to select PKCS#11 library...");
         string selectedPath = frmSelectCertificate.SelectPkcs11LibPath();
         if (!string.IsNullOrWhiteSpace(selectedPath) && File.Exists(selectedPath))
         {
             pkiCommand.pkisupport.sofilepath = selectedPath;
             UpdateDriverMapping(filePath, tokenKey, selectedPath);
-            _Track.WriteLogS($"{tokenKey} path saved: {pkiCommand.pkisupport.sofilepath}");
+            logs.PrintLog($"{tokenKey} path saved: {pkiCommand.pkisupport.sofilepath}");
             return pkiCommand.pkisupport.sofilepath;
         }
 
-        _Track.WriteLogS("User did not select a valid PKCS#11 library.");
+        logs.PrintLog("User did not select a valid PKCS#11 library.");
         return null;
     }
 
@@ -247,7 +247,7 @@ public static class UsbTokenDetector
 
         if (!File.Exists(filePath))
         {
-            _Track.WriteLogS($"driver.txt not found, creating with defaults...");
+            logs.PrintLog($"driver.txt not found, creating with defaults...");
             // Falls back to a fixed path when the library is not next to the executable, so the
             // epass line is never written empty.
             string defaultEpassLib = GetDefaultEpassLib() ?? "/usr/lib/libcastle_v2.so.1.0.0";

@@ -221,7 +221,7 @@ namespace CertLicense
             if (cert != null)
             {
                 Org.BouncyCastle.X509.X509Certificate cert1 = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(cert);
-                string CRL = CertificateUtil.GetCRLURL(cert1);
+                string CRL = CertificateUtil.GetCrlUrl(cert1);
                 string issuerCN = CertificateInfo.GetIssuerFields(cert1).GetField("CN");
                 string issuerO = CertificateInfo.GetIssuerFields(cert1).GetField("O");
                 string issuerOU = CertificateInfo.GetIssuerFields(cert1).GetField("OU");
@@ -248,7 +248,7 @@ namespace CertLicense
                     return;
                 }
                 Org.BouncyCastle.X509.X509Certificate cert1 = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(cert);
-                string CRL = CertificateUtil.GetCRLURL(cert1);
+                string CRL = CertificateUtil.GetCrlUrl(cert1);
 
                 Org.BouncyCastle.X509.X509Certificate parentcert1 = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(parentcert);
 

@@ -1,7 +1,7 @@
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.HighLevelAPI.MechanismParams;
-using PKISigning.SigningSolution.GetCertificateByToken;
+using static PKISigning.SigningSolution.GetCertificateByToken;
 using System;
 using System.Collections.Generic;
 using System.IO;

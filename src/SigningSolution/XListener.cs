@@ -18,9 +18,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
-using Tic;
 using Org.BouncyCastle.Asn1.Ocsp;
-using pkiArgumentParser;
 
 namespace SigningSolution
 {

@@ -24,7 +24,7 @@ namespace pkiCommand
 
         private List<ICrlClient> crlList;
 
-        private ITSAClient tsaClient;
+        private ITsaClient tsaClient;
 
         PdfSignatureAppearance appearance;
 
@@ -36,7 +36,7 @@ namespace pkiCommand
         /// Sign boxes give the page number and corner coordinates for each clickable signature
         /// field.
         /// </summary>
-        public AllPagesSignatureContainerV2(PdfSignatureAppearance appearance, IExternalSignature externalSignature, ICollection<X509Certificate> chain, List<ICrlClient> crlList, IOcspClient ocsp, ITSAClient tsaClient = null, List<SignBox> signboxes = null)
+        public AllPagesSignatureContainerV2(PdfSignatureAppearance appearance, IExternalSignature externalSignature, ICollection<X509Certificate> chain, List<ICrlClient> crlList, IOcspClient ocsp, ITsaClient tsaClient = null, List<SignBox> signboxes = null)
         {
 
             this.appearance = appearance;
@@ -60,8 +60,8 @@ namespace pkiCommand
             {
                 StringBuilder str = new StringBuilder();
 
-                signDic.Put(PdfName.FILTER, new PdfName("Adobe.PPKMS"));
-                signDic.Put(PdfName.SUBFILTER, new PdfName("adbe.pkcs7.detached"));
+                signDic.Put(PdfName.Filter, new PdfName("Adobe.PPKMS"));
+                signDic.Put(PdfName.Subfilter, new PdfName("adbe.pkcs7.detached"));
                 PdfStamper stamper = appearance.Stamper;
                 PdfReader reader = stamper.Reader;
 
@@ -71,7 +71,7 @@ namespace pkiCommand
                 {
 
                     itextspacedictinfo.Put(PdfName.N, appearance.GetAppearance().IndirectReference);
-                    pagedata.Put(PdfName.AP, itextspacedictinfo);
+                    pagedata.Put(PdfName.Ap, itextspacedictinfo);
                 }
 
                 // A placeholder null object is written to claim the current indirect reference, so
@@ -116,11 +116,11 @@ namespace pkiCommand
 
                                 psig.SetWidget(rect, null);
 
-                                psig.Put(PdfName.SUBTYPE, PdfName.WIDGET);
+                                psig.Put(PdfName.Subtype, PdfName.Widget);
 
                                 // All widgets share the same normal appearance stream, so each
                                 // page shows the same visible signature.
-                                psig.Put(PdfName.AP, itextspacedictinfo);
+                                psig.Put(PdfName.Ap, itextspacedictinfo);
 
                                 psig.SetPage();
                                 stamper.AddAnnotation(psig, i);
@@ -170,7 +170,7 @@ namespace pkiCommand
 
                     // OCSP needs the signer certificate and its issuer, so the chain must have the
                     // signer first and the issuer second.
-                    authenticationAttributes = ocsp.GetEncoded(mylist[0], mylist[1], null);
+                    authenticationAttributes = ocsp.GetEncoded();
 
                 }
 
@@ -204,7 +204,7 @@ namespace pkiCommand
 
                 // Create the signature (iTextSharp.text.pdf.security.PdfPKCS7)
 
-                PdfPKCS7 sgn = new PdfPKCS7(null, chain, hashAlgorithm, false);
+                PdfPkcs7 sgn = new PdfPkcs7(chain, hashAlgorithm, false);
 
 
 
@@ -222,7 +222,7 @@ namespace pkiCommand
 
                 // Generate the signed attributes
 
-                byte[] sh = sgn.getAuthenticatedAttributeBytes(hash, authenticationAttributes, crlbytes, CryptoStandard.CMS);
+                byte[] sh = sgn.GetAuthenticatedAttributeBytes(hash, authenticationAttributes, crlbytes, CryptoStandard.Cms);
 
 
 
@@ -341,7 +341,7 @@ namespace pkiCommand
 
                 {
 
-                    authenticationAttributes = ocsp.GetEncoded(mylist[0], mylist[1], null);
+                    authenticationAttributes = ocsp.GetEncoded();
 
                 }
 
@@ -373,7 +373,7 @@ namespace pkiCommand
 
                 // Create the signature (iTextSharp.text.pdf.security.PdfPKCS7)
 
-                PdfPKCS7 sgn = new PdfPKCS7(null, chain, hashAlgorithm, false);
+                PdfPkcs7 sgn = new PdfPkcs7(chain, hashAlgorithm, false);
 
 
 
@@ -391,7 +391,7 @@ namespace pkiCommand
 
                 // Generate the signed attributes
 
-                byte[] sh = sgn.getAuthenticatedAttributeBytes(hash, authenticationAttributes, crlbytes, CryptoStandard.CMS);
+                byte[] sh = sgn.GetAuthenticatedAttributeBytes(hash, authenticationAttributes, crlbytes, CryptoStandard.Cms);
 
 
 
@@ -409,7 +409,7 @@ namespace pkiCommand
 
                 // The same OCSP and CRL data passed to the signed attributes must be passed here,
                 // or the signed attribute digest will not match.
-                return sgn.GetEncodedPKCS7(hash, tsaClient, authenticationAttributes, crlbytes, CryptoStandard.CMS);
+                return sgn.GetEncodedPkcs7(hash, tsaClient, authenticationAttributes, crlbytes, CryptoStandard.Cms);
 
 
 

@@ -5,7 +5,7 @@ using System.IO;
 using System;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.Common;
-using PKISigning.SigningSolution.GetCertificateByToken;
+using static PKISigning.SigningSolution.GetCertificateByToken;
 
 namespace pkiCommand
 {

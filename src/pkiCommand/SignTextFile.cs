@@ -13,6 +13,7 @@ using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Utilities;
+using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
 using static PKISigning.SigningSolution.GetCertificateByToken;
 
@@ -23,9 +24,10 @@ namespace pkiCommand
         /// <summary>
         /// Signs base64 UTF-8 text with the token key that belongs to the given certificate.
         /// Returns base64 of the text plus a CMS block, or a string starting with "ERROR: " on any
-        /// failure instead of throwing.
+        /// failure instead of throwing. x509IncludeOption (wholechain, excluderoot, endcertonly)
+        /// chooses the certificates that the CMS block carries.
         /// </summary>
-        public static string SignTextData_Cms(string textBase64, string pkcs11LibraryPath, string pin, X509Certificate2 x509)
+        public static string SignTextData_Cms(string textBase64, string pkcs11LibraryPath, string pin, X509Certificate2 x509, string x509IncludeOption = "wholechain")
         {
             var (session, privateKeyHandle, certificateHandle) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(pkisupport.sofilepath, pkisupport.pin, x509);
             string certificateselectedcn = xmlpkcssigner.FindCertificateLabel(session, x509);
@@ -96,11 +98,15 @@ namespace pkiCommand
                 var bouncyCastleCertificates = chain.Select(c => new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(c.RawData)).ToList();
                 var leafCert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(x509.RawData);
                 // The leaf goes first and then its issuers, so the CMS certificate set carries the
-                // whole path for offline verification.
+                // part of the path that x509IncludeOption keeps.
                 var fullChain = new List<Org.BouncyCastle.X509.X509Certificate>() { leafCert };
                 fullChain.AddRange(bouncyCastleCertificates);
                 foreach (var cert in fullChain)
                 {
+                    if (cert != leafCert && (x509IncludeOption == "endcertonly" || (x509IncludeOption == "excluderoot" && cert.SubjectDN.Equivalent(cert.IssuerDN))))
+                    {
+                        continue;
+                    }
                     generator.AddCertificate(cert);
                 }
 
@@ -382,12 +388,12 @@ namespace pkiCommand
 
                             // No private key is passed because signing already happened on the
                             // token. The leaf must stay first in certificates, ahead of its chain.
-                            var signature_main = new PdfPKCS7((Org.BouncyCastle.Crypto.ICipherParameters)null, certificates, hashAlgorithm, false);
+                            var signature_main = new PdfPkcs7(certificates, hashAlgorithm, false);
                             // Places the token-made signature and the same SHA-256 hash into the
                             // PKCS#7 structure. Both must come from the same dataToBeSigned bytes,
                             // or the block will not verify.
                             signature_main.SetExternalDigest(signature, dataToBeSignedhash, pkcs11Signature.GetEncryptionAlgorithm());
-                            var signedData = signature_main.GetEncodedPKCS7(null, null, null, null, CryptoStandard.CMS);
+                            var signedData = signature_main.GetEncodedPkcs7(null, null, null, null, CryptoStandard.Cms);
                             // Same text-plus-marker layout as the CMS overloads, so callers parse
                             // all three alike.
                             string signedContent = decodedTextToSign + Environment.NewLine + "--BEGIN PKCS7--" + Environment.NewLine + Convert.ToBase64String(signedData) + Environment.NewLine + "--END PKCS7--";

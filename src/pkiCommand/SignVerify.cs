@@ -4,7 +4,6 @@ using iTextSharp.text.pdf;
 using System.Security.Cryptography.X509Certificates;
 using System.Drawing;
 using System.Collections.Generic;
-using iTextSharp.text.pdf.parser;
 using iTextSharp.text.pdf.security;
 using System.Text;
 using System.Security.Cryptography.Xml;
@@ -123,7 +122,7 @@ namespace pkiCommand
                 byte[] _data = Convert.FromBase64String(pro.data);
                 PdfReader reader = new PdfReader(_data);
                 AcroFields fields = reader.AcroFields;
-                List<string> names = fields.GetSignatureNames();
+                IList<string> names = fields.GetSignatureNames();
                 string strSignatures = "";
                 if (names.Count > 0)
                 {
@@ -131,7 +130,7 @@ namespace pkiCommand
                     for (int i = 0; i < names.Count; ++i)
                     {
                         string name = names[i];
-                        PdfPKCS7 pkcs7 = fields.VerifySignature(name);
+                        PdfPkcs7 pkcs7 = fields.VerifySignature(name);
                         string name_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(pkcs7.SigningCertificate).GetField("CN");
                         string ou_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(pkcs7.SigningCertificate).GetField("OU");
                         string o_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(pkcs7.SigningCertificate).GetField("O");

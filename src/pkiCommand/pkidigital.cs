@@ -2,9 +2,7 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
 using Net.Pkcs11Interop.HighLevelAPI;
-using PKISigning.Logs;
 using PKISigning.SigningSolution;
-using PKISigning.Utility;
 using PKISigning.Views;
 using System;
 using System.Collections.Generic;
@@ -16,9 +14,8 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using Debug = System.Diagnostics.Debug;
 using Environment = System.Environment;
-using PKISigning.SigningSolution.GetCertificateByToken;
+using static PKISigning.SigningSolution.GetCertificateByToken;
 using Net.Pkcs11Interop.Common;
-using iTextSharp.text.pdf.parser;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.X509;
@@ -28,7 +25,6 @@ using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509.Store;
 using System.Security.Cryptography.Pkcs;
-using iTextSharp.text.log;
 
 namespace pkiCommand
 {

@@ -562,8 +562,8 @@ namespace pkiCommand
                     return;
                 }
 
-                string crlurl = CertificateUtil.GetCRLURL(bcCert);
-                string ocspurl = CertificateUtil.GetOCSPURL(bcCert);
+                string crlurl = CertificateUtil.GetCrlUrl(bcCert);
+                string ocspurl = CertificateUtil.GetOcspUrl(bcCert);
                 CRLCertificateVerifier crlVerifier = new CRLCertificateVerifier(new OnlineCrlSource());
                 bool validateAllCRLs = true;
                 CertificateStatus status = crlVerifier.Check(bcCert, signCert, ref validateAllCRLs);
@@ -618,8 +618,8 @@ namespace pkiCommand
                 Org.BouncyCastle.X509.X509Certificate bcCert = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(x509);
 
                 signCert = DotNetUtilities.FromX509Certificate(GetCertificateByToken.ValidateCertificateChain(x509, allcert).Item3);
-                string crlurl = CertificateUtil.GetCRLURL(bcCert);
-                string ocspurl = CertificateUtil.GetOCSPURL(bcCert);
+                string crlurl = CertificateUtil.GetCrlUrl(bcCert);
+                string ocspurl = CertificateUtil.GetOcspUrl(bcCert);
                 CRLCertificateVerifier crlVerifier = new CRLCertificateVerifier(new OnlineCrlSource());
                 bool validateAllCRLs = true;
                 CertificateStatus status = crlVerifier.Check(bcCert, signCert, ref validateAllCRLs);
@@ -656,7 +656,7 @@ namespace pkiCommand
             }
         }
 
-        public static void SignCertOCSPVerify(PdfPKCS7 pk, ref SignProperties pro)
+        public static void SignCertOCSPVerify(PdfPkcs7 pk, ref SignProperties pro)
         {
             Org.BouncyCastle.X509.X509Certificate[] certs = pk.SignCertificateChain;
             Org.BouncyCastle.X509.X509Certificate signCert = certs[0];
@@ -675,7 +675,7 @@ namespace pkiCommand
             }
         }
 
-        public static void SignCertCRLVerify(PdfPKCS7 pk, ref SignProperties pro)
+        public static void SignCertCRLVerify(PdfPkcs7 pk, ref SignProperties pro)
         {
 
             Org.BouncyCastle.X509.X509Certificate[] certs = pk.SignCertificateChain;
@@ -694,6 +694,21 @@ namespace pkiCommand
                 pro.status = "ok";
             }
 
+        }
+
+        public static void SignCertOCSPVerify(X509Certificate2 x509, ref SignProperties pro)
+        {
+            Org.BouncyCastle.X509.X509Certificate bcCert = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(x509);
+            Org.BouncyCastle.X509.X509Certificate signCert = DotNetUtilities.FromX509Certificate(GetCertificateByToken.ValidateCertificateChain(x509, certKeyPairs).Item3);
+            OCSPCertificateVerifier ocsp = new OCSPCertificateVerifier(new OnlineOcspSource());
+            if (ocsp.Check(bcCert, signCert, System.DateTime.Now) == null)
+            {
+                pro.Error_Message = "OCSP Certificate Verifier failed. [SN " + x509.GetSerialNumberString() + "]";
+                pro.Error_code = "CR-04";
+                pro.status = "failed";
+                return;
+            }
+            pro.status = "ok";
         }
 
         public static void SignCertCRLVerify(X509Certificate2 x509,  ref SignProperties pro)

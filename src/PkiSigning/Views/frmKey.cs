@@ -12,7 +12,7 @@ using System.IO;
 using System.Reflection;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using static PKISigning.SystemInfo;
+using static SystemInfo;
 using Debug = System.Diagnostics.Debug;
 
 namespace PKISigning.Views
