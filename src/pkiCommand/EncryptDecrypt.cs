@@ -165,6 +165,9 @@ namespace pkiCommand
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                pro.Error_Message = ex.Message;
+                pro.Error_code = "OT-02";
+                pro.status = "failed";
             }
         }
 

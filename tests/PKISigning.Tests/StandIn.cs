@@ -118,28 +118,29 @@ namespace PKISigning.Tests
         }
 
         /// <summary>
-        /// Leaves pkisupport's selection as a licensed choice of cert for a request with CN and TC
-        /// leaves it, so that the next GetCertificate of such a request returns cert.
+        /// Leaves pkisupport's selection as a licensed choice of cert for a request with CN (by
+        /// default the certificate's) and TC leaves it, so that the next GetCertificate of such a
+        /// request returns cert.
         /// </summary>
-        public static void Choose(X509Certificate2 cert, string tc)
+        public static void Choose(X509Certificate2 cert, string tc, string cn = null)
         {
             Detected();
             pkisupport.certKeyPairs = Pairs;
             foreach (var field in new[] { "_O", "_OU", "_T", "_E", "_SN", "_CA", "_AP" })
                 SetStatic(field, "");
-            SetStatic("_CN", cert.GetNameInfo(X509NameType.SimpleName, false));
+            SetStatic("_CN", cn ?? cert.GetNameInfo(X509NameType.SimpleName, false));
             SetStatic("_TC", tc);
             pkisupport.cert = cert;
             pkisupport.LastTime = DateTime.Now;
         }
 
         /// <summary>
-        /// For the chained commands: makes each choice in turn, the next one as soon as the
-        /// previous one has been used.
+        /// For the chained commands of a request that names no CN: makes each choice in turn, the
+        /// next one as soon as the previous one has been used.
         /// </summary>
         public static Thread ChooseInTurn(params (X509Certificate2 cert, string tc)[] choices)
         {
-            Choose(choices[0].cert, choices[0].tc);
+            Choose(choices[0].cert, choices[0].tc, "");
             var thread = new Thread(() =>
             {
                 foreach (var choice in choices.Skip(1))
@@ -148,7 +149,7 @@ namespace PKISigning.Tests
                     var deadline = DateTime.Now.AddSeconds(30);
                     while (pkisupport.LastTime == used && DateTime.Now < deadline)
                         Thread.Sleep(1);
-                    Choose(choice.cert, choice.tc);
+                    Choose(choice.cert, choice.tc, "");
                 }
             });
             thread.Start();
