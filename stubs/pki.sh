@@ -106,11 +106,8 @@ subjectKeyIdentifier = hash
 [sign]
 keyUsage = critical, digitalSignature, nonRepudiation
 crlDistributionPoints = URI:$URL/ca.crl
-authorityInfoAccess = OCSP;URI:http://127.0.0.1:$OCSP_PORT
-1.2.840.113583.1.1.9.1 = ASN1:SEQUENCE:tsa_url
-[tsa_url]
-version = INTEGER:1
-location = IMPLICIT:6,IA5STRING:$URL/tsa
+# The time-stamp URL: the access method that the served iTextSharp's CertificateUtil.GetTsaUrl reads.
+authorityInfoAccess = OCSP;URI:http://127.0.0.1:$OCSP_PORT, 1.3.6.1.5.5.7.48.0.3;URI:$URL/tsa
 [enc]
 keyUsage = critical, keyEncipherment
 extendedKeyUsage = emailProtection

@@ -622,6 +622,8 @@ namespace SigningSolution
                             pdfInfo.dateformat = pdfNew.dateformat;
                             pdfInfo.customtext = pdfNew.customtext;
                             pdfInfo.greentick = pdfNew.greentick.ToLower() == "no" ? false : true;
+                            pdfInfo.onlycustomtext = pdfNew.onlycustomtext.ToLower() == "yes";
+                            pdfInfo.includesubject = pdfNew.includesubject.ToLower() == "yes";
 
 
 
@@ -657,6 +659,7 @@ namespace SigningSolution
                                                 box.x2 = x2;
                                                 box.y2 = y2;
                                                 box.PageNo = pageno1;
+                                                pdfInfo.custom.Add(box);
 
                                             }
                                         }

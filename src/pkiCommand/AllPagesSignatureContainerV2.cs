@@ -375,6 +375,10 @@ namespace pkiCommand
 
                 PdfPkcs7 sgn = new PdfPkcs7(chain, hashAlgorithm, false);
 
+                // The served iTextSharp carries the OCSP answer in the signed attributes, which
+                // both calls below must build at the same signing time.
+                DateTime signingTime = DateTime.Now;
+
 
 
                 // Get the hash (Org.BouncyCastle.Security.DigestUtilities)
@@ -391,7 +395,7 @@ namespace pkiCommand
 
                 // Generate the signed attributes
 
-                byte[] sh = sgn.GetAuthenticatedAttributeBytes(hash, authenticationAttributes, crlbytes, CryptoStandard.Cms);
+                byte[] sh = PdfPkcs7.GetAuthenticatedAttributeBytes(hash, signingTime, authenticationAttributes);
 
 
 
@@ -407,9 +411,17 @@ namespace pkiCommand
 
 
 
-                // The same OCSP and CRL data passed to the signed attributes must be passed here,
-                // or the signed attribute digest will not match.
-                return sgn.GetEncodedPkcs7(hash, tsaClient, authenticationAttributes, crlbytes, CryptoStandard.Cms);
+                // The same OCSP data and signing time passed to the signed attributes must be
+                // passed here, or the signed attribute digest will not match.
+                byte[] pkcs7 = sgn.GetEncodedPkcs7(hash, signingTime, tsaClient, authenticationAttributes);
+                if (crlbytes == null)
+                {
+                    return pkcs7;
+                }
+                // The served iTextSharp writes no CRLs: they join the SignedData's CRL set here.
+                var signedData = new Org.BouncyCastle.Cms.CmsSignedData(pkcs7);
+                var crls = Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(crlbytes.Select(b => new X509CrlParser().ReadCrl(b)).ToList());
+                return Org.BouncyCastle.Cms.CmsSignedData.ReplaceCertificatesAndCrls(signedData, signedData.GetCertificates(), crls, signedData.GetAttributeCertificates()).GetEncoded();
 
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.security;
 
 namespace pkiCommand
 {
@@ -30,10 +29,11 @@ namespace pkiCommand
                 }
                 // Built as AllPagesSignatureContainerV2.Sign builds it, from the digest.
                 PdfPkcs7 sgn = new PdfPkcs7(DocSigner.GetChain(cert), "SHA-256", false);
-                byte[] sh = sgn.GetAuthenticatedAttributeBytes(hash, null, null, CryptoStandard.Cms);
+                DateTime signingTime = DateTime.Now;
+                byte[] sh = PdfPkcs7.GetAuthenticatedAttributeBytes(hash, signingTime, null);
                 var externalSignature = new Pkcs11ExternalSignature(cert, "SHA-256");
                 sgn.SetExternalDigest(externalSignature.Sign(sh), null, externalSignature.GetEncryptionAlgorithm());
-                pro.SignedData = Convert.ToBase64String(sgn.GetEncodedPkcs7(hash, null, null, null, CryptoStandard.Cms));
+                pro.SignedData = Convert.ToBase64String(sgn.GetEncodedPkcs7(hash, signingTime, null, null));
                 pro.status = "ok";
             }
             catch (Exception ex)
