@@ -27,7 +27,7 @@ namespace PKISigning
         {
             PkiWinApi.API.AppName = "PKI Solution.";
             Text = PkiWinApi.API.AppName;
-            ClientSize = new Size(510, 400);
+            ClientSize = new Size(530, 400);
             Controls.Add(pnlCertificates);
             Controls.Add(btnCertificates);
             btnCertificates.Click += (sender, e) => ShowCertificates();

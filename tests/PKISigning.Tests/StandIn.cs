@@ -77,9 +77,9 @@ namespace PKISigning.Tests
         /// <summary>Stops one of the PKI's services (http or ocsp); Script("serve") starts them again.</summary>
         public static void Down(string service)
         {
-            string pid = File.ReadAllText(Path.Combine(Dir, "pki", service + ".pid")).Trim();
-            Process.Start("kill", pid).WaitForExit();
-            Thread.Sleep(200);
+            var process = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Dir, "pki", service + ".pid")).Trim()));
+            process.Kill();
+            process.WaitForExit();
         }
 
         /// <summary>Puts a program on PATH ahead of everything else, e.g. a chooser that prints a path.</summary>

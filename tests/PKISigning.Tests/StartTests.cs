@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using CertLicense;
+using PKISigning.Controls;
+using Xunit;
+using static PKISigning.Tests.StandIn;
+
+namespace PKISigning.Tests
+{
+    /// <summary>The main window as the program starts it.</summary>
+    public class StartTests
+    {
+        static frmStart window;
+        static string url;
+
+        /// <summary>Starts the window once, on its own UI thread, with the port that app-info sets.</summary>
+        static frmStart Window()
+        {
+            if (window != null)
+                return window;
+            url = "http://127.0.0.1:" + FreePort() + "/";
+            File.WriteAllText(Cache + "app-info", url.Substring(7).TrimEnd('/'));
+            var shown = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                window = new frmStart();
+                window.Shown += (s, e) => shown.Set();
+                Application.Run(window);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(shown.Wait(TimeSpan.FromSeconds(60)));
+            return window;
+        }
+
+        [Fact]
+        public void RunningWindowAnswersOnTheConfiguredPort()
+        {
+            Window();
+            using (var client = new WebClient())
+                Assert.Equal("PKI Solution. : Service is running", client.DownloadString(url + "isrunning"));
+            Detected();
+            var answer = Send(Request("pkinetworksign", "SG", "xml", Base64("<a/>")), url);
+            Assert.Equal(("CR-06", "Signing certificate not found!"), (answer.code, answer.error));
+        }
+
+        [Fact]
+        public void ButtonListsTheTokensCertificates()
+        {
+            var form = Window();
+            Detected();
+            var rows = (ListControlItem[])form.Invoke(new Func<ListControlItem[]>(() =>
+            {
+                form.Controls.OfType<Button>().Single().PerformClick();
+                return form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<ListControlItem>().ToArray();
+            }));
+            Assert.Equal(new[] { "Stand-in Encryptor EN", "Stand-in OCSP Signer SG", "Stand-in Revoked SG", "Stand-in Signer SG" },
+                rows.Select(r => r.CertName + " " + r.Certtype).OrderBy(r => r));
+            Assert.All(rows, r => Assert.False(r.licenseAvailable));
+        }
+
+        [Fact]
+        public void LicenceSyncRefusesWithoutTheIssuerList()
+        {
+            File.Delete(Cache + "infra.xml");
+            Assert.StartsWith("skip:", Registration.IsLicenseAvailable(Signer, false));
+            Assert.False(Directory.Exists(Cache + "license") && Directory.GetFiles(Cache + "license").Any());
+        }
+    }
+}
