@@ -117,6 +117,10 @@ namespace PKISigning.Tests
             var signature = Signature(Reader(Sign("pdf", Pdf(1), "<pdf><enabletimestamp>yes</enabletimestamp></pdf>")));
             Assert.NotNull(signature.TimeStampToken);
             Assert.True(signature.VerifyTimestampImprint());
+
+            Choose(OcspSigner, "SG");
+            var answer = Send(Request("pkinetworksign", "SG", "pdf", Pdf(1), "Stand-in OCSP Signer", "<pdf><enabletimestamp>yes</enabletimestamp></pdf>"));
+            Assert.Equal("The signing certificate names no time-stamp authority", answer.error);
         }
 
         [Fact]
