@@ -1,8 +1,9 @@
 # Stand-in for the CA's web services: serves the CRL files of a folder (GET), answers RFC 3161
 # time-stamp requests (POST /tsa) through `openssl ts -reply` and OCSP requests (POST to any
 # other path) through `openssl ocsp` with the CA's index.
-# Usage: pki_http.py HOST PORT FOLDER OPENSSL_CONFIG
-import os, subprocess, sys, tempfile
+# Usage: pki_http.py HOST PORT FOLDER OPENSSL_CONFIG. With PKI_OWNER_PID set, it ends when that
+# process has gone.
+import os, subprocess, sys, tempfile, threading, time
 from http.server import HTTPServer, BaseHTTPRequestHandler
 
 host, port, folder, config = sys.argv[1], int(sys.argv[2]), sys.argv[3], sys.argv[4]
@@ -44,4 +45,15 @@ class Handler(BaseHTTPRequestHandler):
                 self.answer(200, f.read(), "application/timestamp-reply" if self.path == "/tsa" else "application/ocsp-response")
 
 
+def watch_owner(pid):
+    while True:
+        time.sleep(1)
+        try:
+            os.kill(pid, 0)
+        except OSError:
+            os._exit(0)
+
+
+if os.environ.get("PKI_OWNER_PID"):
+    threading.Thread(target=watch_owner, args=(int(os.environ["PKI_OWNER_PID"]),), daemon=True).start()
 HTTPServer((host, port), Handler).serve_forever()

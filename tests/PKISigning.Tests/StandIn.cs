@@ -27,8 +27,9 @@ namespace PKISigning.Tests
     /// </summary>
     public static class StandIn
     {
-        public const string Pin = "1234";
-        public const string Library = "/usr/lib/softhsm/libsofthsm2.so";
+        // Not constants: reading them sets the stand-ins up before anything loads the library.
+        public static readonly string Pin = "1234";
+        public static readonly string Library = "/usr/lib/softhsm/libsofthsm2.so";
         public static readonly string Stubs, Dir, Cache, Bin;
         public static readonly X509Certificate2 Signer, Encryptor, Revoked, OcspSigner;
         public static readonly List<GetCertificateByToken.CertificateKeyPair> Pairs;
@@ -45,12 +46,14 @@ namespace PKISigning.Tests
             Bin = Path.Combine(Dir, "bin");
             Directory.CreateDirectory(Bin);
             SystemInfo.CacheDir = Cache;
-            port = FreePort();
+            do
+                port = FreePort();
+            while (!IsFree(port + 1));
             Environment.SetEnvironmentVariable("PKI_PORT", port.ToString());
+            Environment.SetEnvironmentVariable("PKI_OWNER_PID", Process.GetCurrentProcess().Id.ToString());
             Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(Dir, "pki", "softhsm2.conf"));
             Environment.SetEnvironmentVariable("PATH", Bin + ":" + Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             Script("start");
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Script("stop");
             Signer = Certificate("signer");
             Encryptor = Certificate("encryptor");
             Revoked = Certificate("revoked");
@@ -90,6 +93,21 @@ namespace PKISigning.Tests
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
+        static bool IsFree(int candidate)
+        {
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, candidate);
+                listener.Start();
+                listener.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -109,9 +127,9 @@ namespace PKISigning.Tests
         }
 
         /// <summary>The state that detection and the PIN dialog leave: the token's library and PIN.</summary>
-        public static void Detected(string pin = Pin)
+        public static void Detected(string pin = null)
         {
-            pkisupport.pin = pin;
+            pkisupport.pin = pin ?? Pin;
             pkisupport.sofilepath = Library;
             pkisupport.cert = null;
             SetStatic("LastcheckedSN", "");
@@ -122,7 +140,7 @@ namespace PKISigning.Tests
         /// default the certificate's) and TC leaves it, so that the next GetCertificate of such a
         /// request returns cert.
         /// </summary>
-        public static void Choose(X509Certificate2 cert, string tc, string cn = null)
+        public static DateTime Choose(X509Certificate2 cert, string tc, string cn = null)
         {
             Detected();
             pkisupport.certKeyPairs = Pairs;
@@ -131,7 +149,7 @@ namespace PKISigning.Tests
             SetStatic("_CN", cn ?? cert.GetNameInfo(X509NameType.SimpleName, false));
             SetStatic("_TC", tc);
             pkisupport.cert = cert;
-            pkisupport.LastTime = DateTime.Now;
+            return pkisupport.LastTime = DateTime.Now;
         }
 
         /// <summary>
@@ -140,16 +158,17 @@ namespace PKISigning.Tests
         /// </summary>
         public static Thread ChooseInTurn(params (X509Certificate2 cert, string tc)[] choices)
         {
-            Choose(choices[0].cert, choices[0].tc, "");
+            DateTime chosen = Choose(choices[0].cert, choices[0].tc, "");
             var thread = new Thread(() =>
             {
                 foreach (var choice in choices.Skip(1))
                 {
-                    DateTime used = pkisupport.LastTime;
+                    // GetCertificate moves LastTime on when it uses the choice; the next command
+                    // of the chain can follow within a few milliseconds, so this spins.
                     var deadline = DateTime.Now.AddSeconds(30);
-                    while (pkisupport.LastTime == used && DateTime.Now < deadline)
-                        Thread.Sleep(1);
-                    Choose(choice.cert, choice.tc, "");
+                    while (pkisupport.LastTime == chosen && DateTime.Now < deadline)
+                        Thread.Yield();
+                    chosen = Choose(choice.cert, choice.tc, "");
                 }
             });
             thread.Start();

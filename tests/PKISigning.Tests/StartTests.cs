@@ -25,16 +25,26 @@ namespace PKISigning.Tests
             url = "http://127.0.0.1:" + FreePort() + "/";
             File.WriteAllText(Cache + "app-info", url.Substring(7).TrimEnd('/'));
             var shown = new ManualResetEventSlim();
+            Exception failure = null;
             var thread = new Thread(() =>
             {
-                window = new frmStart();
-                window.Shown += (s, e) => shown.Set();
-                Application.Run(window);
+                try
+                {
+                    var form = new frmStart();
+                    form.Shown += (s, e) => { window = form; shown.Set(); };
+                    Application.Run(form);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                    shown.Set();
+                }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Null(failure);
             return window;
         }
 
