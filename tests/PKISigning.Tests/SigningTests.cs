@@ -131,6 +131,27 @@ namespace PKISigning.Tests
         }
 
         [Fact]
+        public void FileEncEncryptsTheChosenFile()
+        {
+            string file = Path.Combine(Dir, "secret.txt");
+            File.WriteAllText(file, "file secret");
+            Tool("zenity", "echo '" + file + "'");
+            Choose(Encryptor, "EN");
+            var answer = Send(Request("pkinetworkfileenc", "EN", "", "", "Stand-in Encryptor"));
+            Assert.True(answer.status == "ok", answer.error);
+            Assert.Equal(("ok", Base64("file secret")), Decrypt(answer.data));
+        }
+
+        [Fact]
+        public void EncExtSignsLikeSign()
+        {
+            Choose(Signer, "SG");
+            var answer = Send(Request("pkinetworkencext", "SG", "xml", Base64("<doc>ext</doc>"), "Stand-in Signer"));
+            Assert.True(answer.status == "ok", answer.error);
+            Assert.True(Verified("xml", answer.data));
+        }
+
+        [Fact]
         public void CertAuthAnswersASignedXml()
         {
             Choose(Signer, "SG");
