@@ -33,7 +33,6 @@ namespace PKISigning.Tests
         public static readonly string Stubs, Dir, Cache, Bin;
         public static readonly X509Certificate2 Signer, Encryptor, Revoked, OcspSigner;
         public static readonly List<GetCertificateByToken.CertificateKeyPair> Pairs;
-        static readonly int port;
 
         static StandIn()
         {
@@ -46,6 +45,7 @@ namespace PKISigning.Tests
             Bin = Path.Combine(Dir, "bin");
             Directory.CreateDirectory(Bin);
             SystemInfo.CacheDir = Cache;
+            int port;
             do
                 port = FreePort();
             while (!IsFree(port + 1));
