@@ -32,7 +32,8 @@ namespace PKISigning
             {
                 return true;
             }
-            return false;
+            string[] address = pkiCommand.pkisupport.GetIpAndPort().Split(':');
+            return pkiCommand.pkisupport.IsServerListening(address[0], address[1]);
         }
     }
 }

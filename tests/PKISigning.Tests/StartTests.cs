@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CertLicense;
@@ -57,6 +58,16 @@ namespace PKISigning.Tests
             Detected();
             var answer = Send(Request("pkinetworksign", "SG", "xml", Base64("<a/>")), url);
             Assert.Equal(("CR-06", "Signing certificate not found!"), (answer.code, answer.error));
+        }
+
+        [Fact]
+        public void SecondStartSeesTheListenerThatAppInfoNames()
+        {
+            var running = typeof(frmStart).Assembly.GetType("PKISigning.Program").GetMethod("IsApplicationAlreadyRunning", BindingFlags.NonPublic | BindingFlags.Static);
+            Window();
+            Assert.True((bool)running.Invoke(null, null));
+            File.WriteAllText(Cache + "app-info", "127.0.0.1:" + FreePort());
+            Assert.False((bool)running.Invoke(null, null));
         }
 
         [Fact]
