@@ -266,7 +266,7 @@ public class _Utility
         for (int i = 0; i < str.Length; i++)
         {
             if ((str[i] >= '0' && str[i] <= '9')
-                || (str[i] >= 'A' && str[i] <= 'z'
+                || (str[i] >= 'A' && str[i] <= 'Z' || str[i] >= 'a' && str[i] <= 'z'
                     || (str[i] == '.' || str[i] == '_')))
             {
                 sb.Append(str[i]);
@@ -331,8 +331,8 @@ public class _Utility
         string str = string.Format("http://signing-portal.example/developer/gapi.aspx?app={0}&ver={1}", API.Utility._Security.EncryptString("pki-signing-solution"),
             API.Utility._Security.EncryptString("1.0.0.7"));
         // A failed download throws WebException to the caller, unlike GetPublicIP.
-        WebClient wc = new WebClient();
-        return wc.DownloadString(str).Trim();
+        using (WebClient wc = new WebClient())
+            return wc.DownloadString(str).Trim();
     }
 
 }
@@ -388,7 +388,7 @@ public class Pkcs11RsaDigestSigner : Org.BouncyCastle.Crypto.ISigner
         byte[] digestInfo = CreateDigestInfo(hash);
 
         // Sign using PKCS#11 (CKM_RSA_PKCS = 1)
-        return session.Sign(new Net.Pkcs11Interop.HighLevelAPI80.Mechanism(CKM.CKM_RSA_PKCS), privateKey, digestInfo);
+        return session.Sign(session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS), privateKey, digestInfo);
     }
 
     public bool VerifySignature(byte[] signature)

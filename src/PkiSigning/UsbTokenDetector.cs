@@ -28,7 +28,7 @@ namespace PKISigning
                     CreateNoWindow = true
                 };
 
-                Process p = Process.Start(usbGetInfo);
+                using Process p = Process.Start(usbGetInfo);
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
 

@@ -119,6 +119,7 @@ namespace PkiSigning
         public static void SignXmltest(X509Certificate2 x509, ref pkiCommand.SignProperties pro)
         {
             XmlDocument xmlDoc = new XmlDocument();
+            ISession session = null;
 
             try
             {
@@ -133,7 +134,8 @@ namespace PkiSigning
                     xmlDoc.Load(ms);
                 }
 
-                var (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
+                IObjectHandle privateKey;
+                (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
                     pkiCommand.pkisupport.sofilepath,
                     pkiCommand.pkisupport.pin,
                     x509);
@@ -141,7 +143,7 @@ namespace PkiSigning
                 var signedXml = new Pkcs11SignedXml(xmlDoc)
                 {
                     SigningKey = new Pkcs11Rsa(session, privateKey),
-                    SignedInfo = { SignatureMethod = signatureMethod }
+                    SignedInfo = { SignatureMethod = signatureMethod, CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl }
                 };
 
                 var reference = new Reference("")
@@ -189,6 +191,11 @@ namespace PkiSigning
                 pro.Error_code = "OT-02";
                 pro.status = "failed";
                 pro.Error_Message = ex.Message;
+            }
+            finally
+            {
+                session?.Logout();
+                session?.Dispose();
             }
         }
         /// <summary>
@@ -295,6 +302,12 @@ namespace PkiSigning
                 throw new NotSupportedException("Only SHA256 is implemented.");
             }
 
+            // Mono's PKCS#1 signature formatter pads the DigestInfo itself to the key's size and
+            // asks the key for the raw RSA operation, which CKM_RSA_X_509 does on the token.
+            public override int KeySize => session.GetAttributeValue(privateKey, new List<CKA> { CKA.CKA_MODULUS })[0].GetValueAsByteArray().Length * 8;
+
+            public override byte[] DecryptValue(byte[] rgb) => session.Sign(session.Factories.MechanismFactory.Create(CKM.CKM_RSA_X_509), privateKey, rgb);
+
             public override RSAParameters ExportParameters(bool includePrivateParameters) => throw new NotSupportedException();
             public override void ImportParameters(RSAParameters parameters) => throw new NotSupportedException();
         }
@@ -313,8 +326,10 @@ namespace PkiSigning
                 if (string.IsNullOrEmpty(this.SignedInfo.CanonicalizationMethod))
                     throw new CryptographicException("Canonicalization method not set or invalid");
 
-                // Use the built-in canonicalization method
-                XmlDsigC14NTransform c14nTransform = new XmlDsigC14NTransform();
+                // Exclusive canonicalization leaves out the namespaces that SignedInfo inherits
+                // where it is appended, so canonicalizing it on its own gives the same bytes as a
+                // verifier canonicalizing it in place. SignXmltest names this method in SignedInfo.
+                XmlDsigExcC14NTransform c14nTransform = new XmlDsigExcC14NTransform();
                 // SignedInfo is reloaded into its own document with whitespace preserved, so
                 // canonicalization sees exactly the serialized form that GetXml will later emit.
                 XmlDocument signedInfoDoc = new XmlDocument() { PreserveWhitespace = true };
@@ -338,6 +353,7 @@ namespace PkiSigning
         /// </summary>
         public static void SignXmlt6(X509Certificate2 x509, ref pkiCommand.SignProperties pro)
         {
+            ISession session = null;
             try
             {
                 byte[] data = Convert.FromBase64String(pro.data);
@@ -361,7 +377,8 @@ namespace PkiSigning
 
                 byte[] canonicalBytes = Encoding.UTF8.GetBytes(canonicalXml);
 
-                var (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
+                IObjectHandle privateKey;
+                (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
                     pkiCommand.pkisupport.sofilepath,
                     pkiCommand.pkisupport.pin,
                     x509);
@@ -370,9 +387,6 @@ namespace PkiSigning
                 byte[] signature;
                 IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
                 signature = session.Sign(mechanism, privateKey, canonicalBytes);
-                // The session is logged out and disposed here only on the success path.
-                session.Logout();
-                session.Dispose();
 
                 string signatureBase64 = Convert.ToBase64String(signature);
 
@@ -417,10 +431,15 @@ namespace PkiSigning
                 pro.Error_code = "OT-02";
                 pro.status = "failed";
             }
+            finally
+            {
+                session?.Logout();
+                session?.Dispose();
+            }
         }
         /// <summary>
-        /// Signs with a freshly generated in-memory RSA key rather than the certificate's key.
-        /// KeyInfo carries both the certificate and that new key's RSAKeyValue.
+        /// Signs with the certificate's key on the token. KeyInfo carries both the certificate and
+        /// its public key's RSAKeyValue.
         /// </summary>
         public static void SignXmlold(X509Certificate2 x509, ref pkiCommand.SignProperties pro)
         {
@@ -435,7 +454,12 @@ namespace PkiSigning
                 {
                     xmlDoc.Load(ms);
                 }
-                using (RSA rsaKey = RSA.Create())
+                var (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
+                    pkiCommand.pkisupport.sofilepath,
+                    pkiCommand.pkisupport.pin,
+                    x509);
+                using (session)
+                using (RSA rsaKey = new Pkcs11Rsa(session, privateKey))
                 {
                     var signedXml = new SignedXml(xmlDoc) { SigningKey = rsaKey, SignedInfo = { SignatureMethod = signatureMethod } };
                     // The Id includes the local date as ddMMyy, for example "pki-solution"
@@ -460,7 +484,7 @@ namespace PkiSigning
                     keyInfo.AddClause(x509Data);
 
                     // Convert MicrosoftRSA to .NET RSA
-                    RSAParameters rsaParams = rsaKey.ExportParameters(true);
+                    RSAParameters rsaParams = x509.GetRSAPublicKey().ExportParameters(false);
                     var standardRsa = RSA.Create();
                     standardRsa.ImportParameters(rsaParams);
 
@@ -471,9 +495,7 @@ namespace PkiSigning
 
                     var signature = signedXml.GetXml();
                     xmlDoc.DocumentElement.AppendChild(xmlDoc.ImportNode(signature, true));
-                    // Encoding.Default is the system ANSI code page, unlike the UTF-8 used by the
-                    // other signing paths.
-                    pro.SignedData = Convert.ToBase64String(Encoding.Default.GetBytes(xmlDoc.OuterXml));
+                    pro.SignedData = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlDoc.OuterXml));
                     pro.status = "ok";
                 }
             }
@@ -502,16 +524,19 @@ namespace PkiSigning
         }
 
         /// <summary>
-        /// Builds the SignedInfo as a string template with inclusive C14N on both reference and
-        /// SignedInfo. The token hashes and signs the canonical SignedInfo, and the Signature is
+        /// Builds the SignedInfo as a string template with inclusive C14N on the reference and
+        /// exclusive C14N on SignedInfo, which leaves out the namespaces SignedInfo inherits where
+        /// it is appended, so its standalone canonical form is the one verifiers see. The token hashes and signs the canonical SignedInfo, and the Signature is
         /// assembled as text. Any failure is reported only in pro.status as "error: " plus the
         /// message.
         /// </summary>
         public static void SignXmlWithHSM(X509Certificate2 x509, ref pkiCommand.SignProperties pro)
         {
+            ISession session = null;
             try
             {
-                var (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
+                IObjectHandle privateKey;
+                (session, privateKey, _) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(
                     pkiCommand.pkisupport.sofilepath,
                     pkiCommand.pkisupport.pin,
                     x509);
@@ -530,7 +555,7 @@ namespace PkiSigning
                 // === Create SignedInfo XML template
                 string signedInfoXml =
                     "<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\">" +
-                    "<CanonicalizationMethod Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315\" />" +
+                    "<CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\" />" +
                     "<SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#rsa-sha256\" />" +
                     "<Reference URI=\"\">" +
                     "<Transforms>" +
@@ -570,7 +595,7 @@ namespace PkiSigning
                 signedInfoDoc.PreserveWhitespace = true;
                 signedInfoDoc.LoadXml(signedInfoCanon);
 
-                XmlDsigC14NTransform signedInfoC14n = new XmlDsigC14NTransform();
+                XmlDsigExcC14NTransform signedInfoC14n = new XmlDsigExcC14NTransform();
                 signedInfoC14n.LoadInput(signedInfoDoc);
 
                 byte[] finalBytes = ReadStream((Stream)signedInfoC14n.GetOutput(typeof(Stream)));
@@ -603,7 +628,7 @@ namespace PkiSigning
                 string fullSignedXml = "<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\">" +
                                        signedInfoCanon +
                                        "<SignatureValue>" + Convert.ToBase64String(signature) + "</SignatureValue>" +
-                                       "<KeyInfo><X509Data><X509SubjectName>" + keyCert.Subject + "</X509SubjectName>" +
+                                       "<KeyInfo><X509Data><X509SubjectName>" + System.Security.SecurityElement.Escape(keyCert.Subject) + "</X509SubjectName>" +
                                        "<X509Certificate>" + Convert.ToBase64String(certBytes) + "</X509Certificate></X509Data></KeyInfo>" +
                                        "</Signature>";
 
@@ -619,6 +644,11 @@ namespace PkiSigning
             catch (Exception ex)
             {
                 pro.status = "error: " + ex.Message;
+            }
+            finally
+            {
+                session?.Logout();
+                session?.Dispose();
             }
         }
 
@@ -670,8 +700,14 @@ namespace PkiSigning
                 using (ISession session = slot.OpenSession(SessionType.ReadWrite))
                 {
                     // Logout before Login clears any login state left on the token from another
-                    // session of this application.
-                    session.Logout();
+                    // session of this application. It fails when no one is logged in.
+                    try
+                    {
+                        session.Logout();
+                    }
+                    catch
+                    {
+                    }
                     session.Login(CKU.CKU_USER, pin);
 
                     // Step 4: Find the private key by label
@@ -822,8 +858,15 @@ namespace PkiSigning
 
                 using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                 {
-                    // Clears any existing login state before logging in with the PIN.
-                    session.Logout();
+                    // Clears any existing login state before logging in with the PIN. It fails
+                    // when no one is logged in.
+                    try
+                    {
+                        session.Logout();
+                    }
+                    catch
+                    {
+                    }
                     session.Login(CKU.CKU_USER, pin);
 
                     var pubKeyTemplate = new List<IObjectAttribute>

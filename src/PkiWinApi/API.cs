@@ -52,7 +52,7 @@ namespace PkiWinApi
             {
                 Init();
                 string requestxml = GetRequestXml(XEparameter, command);
-                resp = PostXml(requestxml);
+                resp = requestxml.StartsWith("failed:") ? requestxml : PostXml(requestxml);
                 resp = Resolve(resp);
             }
             catch (Exception ex)
@@ -126,8 +126,9 @@ namespace PkiWinApi
                         writer.Write(soap);
                     }
                 }
-                string responses = new StreamReader(webRequest.GetResponse().GetResponseStream()).ReadToEnd();
-                return responses;
+                using (var response = webRequest.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -146,7 +147,7 @@ namespace PkiWinApi
                 X509Certificate2 certificate = new X509Certificate2(loc);
                 System.Security.Cryptography.RSACryptoServiceProvider cryptoServiceProvider =
                     (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
-                byte[] TestData = System.Text.Encoding.Default.GetBytes(text);
+                byte[] TestData = System.Text.Encoding.UTF8.GetBytes(text);
                 string respon = "";
                 using (var aesm = new System.Security.Cryptography.AesManaged())
                 {

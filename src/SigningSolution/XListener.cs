@@ -545,12 +545,14 @@ namespace SigningSolution
                             pro.Error_Message = "Invalid timestamp format";
                             pro.Error_code = "PE-11";
                             pro.status = "failed";
+                            return;
                         }
 
                     } catch (Exception ex) {
                         pro.Error_Message = "Error processing timestamp: "+ex.Message;
                         pro.Error_code = "PE-12";
                         pro.status = "failed";
+                        return;
                     }
 
                 }

@@ -273,7 +273,7 @@ namespace SigningSolution
         {
             try
             {
-                Ping myPing = new Ping();
+                using Ping myPing = new Ping();
                 String host = "google.com";
                 byte[] buffer = new byte[32];
                 int timeout = 1000;

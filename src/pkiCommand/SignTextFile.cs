@@ -29,7 +29,7 @@ namespace pkiCommand
         /// </summary>
         public static string SignTextData_Cms(string textBase64, string pkcs11LibraryPath, string pin, X509Certificate2 x509, string x509IncludeOption = "wholechain")
         {
-            var (session, privateKeyHandle, certificateHandle) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(pkisupport.sofilepath, pkisupport.pin, x509);
+            var (session, privateKeyHandle, certificateHandle) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(pkcs11LibraryPath, pin, x509);
             string certificateselectedcn = xmlpkcssigner.FindCertificateLabel(session, x509);
 
             string signTextData = "";
@@ -161,8 +161,14 @@ namespace pkiCommand
                         using (var session = slot.OpenSession(SessionType.ReadWrite))
                         {
                             // Clears any earlier login on the token so the user login starts from
-                            // a known state.
-                            session.Logout();
+                            // a known state. It fails when no one is logged in.
+                            try
+                            {
+                                session.Logout();
+                            }
+                            catch
+                            {
+                            }
                             session.Login(CKU.CKU_USER, pin);
 
                             // Find private key and associated certificate
@@ -311,7 +317,13 @@ namespace pkiCommand
                     {
                         using (var session = slot.OpenSession(SessionType.ReadWrite))
                         {
-                            session.Logout();
+                            try
+                            {
+                                session.Logout();
+                            }
+                            catch
+                            {
+                            }
                             session.Login(CKU.CKU_USER, pin);
 
                             // Find private key by label
@@ -398,6 +410,7 @@ namespace pkiCommand
                             // all three alike.
                             string signedContent = decodedTextToSign + Environment.NewLine + "--BEGIN PKCS7--" + Environment.NewLine + Convert.ToBase64String(signedData) + Environment.NewLine + "--END PKCS7--";
                             signTextData = Convert.ToBase64String(Encoding.UTF8.GetBytes(signedContent));
+                            break;
                         }
                     }
                             return signTextData;

@@ -548,7 +548,7 @@ namespace pkiCommand
                 string verificationResult = "";
                 try
                 {
-                    signedCms.CheckSignature(true); // Verify signature (with throwOnFail: true)
+                    signedCms.CheckSignature(false); // Verify signature and signer certificate; throws on failure
 
                     if (contentString == content)
                     {
@@ -675,14 +675,18 @@ namespace pkiCommand
                 }
 
                 // Build the certificate chain using X509Chain
-                X509Chain chain = new X509Chain();
+                using X509Chain chain = new X509Chain();
                 chain.ChainPolicy = new X509ChainPolicy
                 {
                     RevocationMode = X509RevocationMode.NoCheck, // Skip revocation check
                     VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid // Ignore time validity
                 };
 
-                chain.Build(chainList.FirstOrDefault()); // Build the chain with the first certificate
+                // Build the chain with the first certificate; a chain that does not build names no root
+                if (!chain.Build(chainList.FirstOrDefault()))
+                {
+                    return new List<X509Certificate2>();
+                }
 
                 // Return the certificates in the chain
                 return chain.ChainElements.Cast<X509ChainElement>().Select(e => e.Certificate).ToList();

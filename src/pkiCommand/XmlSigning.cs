@@ -37,7 +37,7 @@ namespace pkiCommand
             XmlElement SigningTime = myxml.CreateElement("xds", "SigningTime", xadesNamespace);
 
             // UTC with milliseconds, e.g. 2024-05-01T09:30:15.123Z.
-            SigningTime.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            SigningTime.InnerText = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
             SignedSignatureProperties.AppendChild(SigningTime);
 
             XmlElement SigningCertificate = myxml.CreateElement("xds", "SigningCertificate", xadesNamespace);
@@ -66,7 +66,7 @@ namespace pkiCommand
 
             X509IssuerName.InnerText = certificate.IssuerName.Name;
             XmlElement X509SerialNumber = myxml.CreateElement("ds", "X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
-            X509SerialNumber.InnerText = certificate.SerialNumber;
+            X509SerialNumber.InnerText = new Org.BouncyCastle.Math.BigInteger(certificate.SerialNumber, 16).ToString();
 
             IssuerSerial.AppendChild(X509IssuerName);
             IssuerSerial.AppendChild(X509SerialNumber);
@@ -99,6 +99,11 @@ namespace pkiCommand
 
             XAdES.AddReference(reference2);
 
+            // The signing time and certificate digest are signed through SignedProperties.
+            System.Security.Cryptography.Xml.Reference reference3 = new System.Security.Cryptography.Xml.Reference("#SignedPropertiesId");
+            reference3.Type = "http://uri.etsi.org/01903/v1.1.1#SignedProperties";
+            XAdES.AddReference(reference3);
+
             // Compute the signature.
             XAdES.ComputeSignature();
 
@@ -112,7 +117,10 @@ namespace pkiCommand
             myxml.DocumentElement.AppendChild(myxml.ImportNode(xmlDigitalSignature, true));
             // Verifies the signature just computed; a mismatch throws rather than returning
             // unsigned output.
-            XAdES.CheckSignature();
+            if (!XAdES.CheckSignature())
+            {
+                throw new CryptographicException("The computed signature does not verify.");
+            }
 
             return myxml.OuterXml;
         }

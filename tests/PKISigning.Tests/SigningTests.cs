@@ -3,8 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Xml;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
 using Org.BouncyCastle.Cms;
+using pkiCommand;
+using PkiSigning;
 using Xunit;
 using static PKISigning.Tests.StandIn;
 
@@ -43,6 +49,7 @@ namespace PKISigning.Tests
 
         [Theory]
         [InlineData("xml", "<doc><v>42</v></doc>")]
+        [InlineData("xml", "<r:doc xmlns:r='urn:r'><r:v>42</r:v></r:doc>")]
         [InlineData("text", "the value is 42")]
         [InlineData("json", "{\"v\":42,\"w\":[1,2]}")]
         public void SignedDataVerifiesAndAChangedCopyDoesNot(string type, string document)
@@ -50,6 +57,49 @@ namespace PKISigning.Tests
             string signed = Sign(type, Base64(document));
             Assert.True(Verified(type, signed));
             Assert.False(Verified(type, Base64(Text(signed).Replace("42", "43"))));
+        }
+
+        /// <summary>The state of a new session: whether the application is logged in to the token.</summary>
+        static CKS TokenState()
+        {
+            var factories = new Pkcs11InteropFactories();
+            var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, Library, AppType.SingleThreaded).GetSlotList(SlotsType.WithTokenPresent)[0];
+            using (var session = slot.OpenSession(SessionType.ReadOnly))
+                return session.GetSessionInfo().State;
+        }
+
+        /// <summary>Whether the first signature of signed XML verifies with the signer's key.</summary>
+        static bool SignedBySigner(string signedData)
+        {
+            var document = new XmlDocument { PreserveWhitespace = true };
+            document.LoadXml(Text(signedData));
+            var signed = new SignedXml(document);
+            signed.LoadXml((XmlElement)document.GetElementsByTagName("Signature")[0]);
+            return signed.CheckSignature(Signer, true);
+        }
+
+        [Fact]
+        public void XmlSignersSignWithTheTokenKeyAndEndTheirLogin()
+        {
+            Sign("xml", Base64("<doc/>"));
+            Assert.Equal(CKS.CKS_RO_PUBLIC_SESSION, TokenState());
+
+            Detected();
+            var pro = new SignProperties { data = Base64("<doc>old</doc>") };
+            xmlpkcssigner.SignXmlold(Signer, ref pro);
+            Assert.True(SignedBySigner(pro.SignedData));
+
+            pro = new SignProperties { data = Base64("<r:doc xmlns:r='urn:r'>hsm</r:doc>") };
+            xmlpkcssigner.SignXmlWithHSM(Signer, ref pro);
+            Assert.True(SignedBySigner(pro.SignedData));
+            Assert.Equal(CKS.CKS_RO_PUBLIC_SESSION, TokenState());
+        }
+
+        [Fact]
+        public void TextSignerUsesTheLibraryAndPinItIsGiven()
+        {
+            pkisupport.pin = "0000";
+            Assert.True(Verified("text", SignTextFile.SignTextData_Cms(Base64("text for the token"), Library, Pin, Signer)));
         }
 
         [Theory]

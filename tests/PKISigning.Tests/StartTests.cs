@@ -4,9 +4,12 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using API.Utility;
 using CertLicense;
 using PKISigning.Controls;
+using PKISigning.Views;
 using Xunit;
 using static PKISigning.Tests.StandIn;
 
@@ -83,6 +86,30 @@ namespace PKISigning.Tests
             Assert.Equal(new[] { "Stand-in Encryptor EN", "Stand-in OCSP Signer SG", "Stand-in Revoked SG", "Stand-in Signer SG" },
                 rows.Select(r => r.CertName + " " + r.Certtype).OrderBy(r => r));
             Assert.All(rows, r => Assert.False(r.licenseAvailable));
+        }
+
+        [Fact]
+        public async Task ProgressStaysOpenUntilTheVendorRequestAnswers()
+        {
+            var form = Window();
+            var answer = new TaskCompletionSource<string>();
+            Func<bool> progress = () => Application.OpenForms.OfType<frmProgress>().Any(f => f.Visible);
+            Assert.True((bool)form.Invoke(new Func<bool>(() =>
+            {
+                var bgw = new BGW { Message = "Verify Key In progress, please wait...", CommandName = "licence", xmldata = "<validatekey><licensekey>K</licensekey></validatekey>" };
+                bgw.ReturnCall += answer.SetResult;
+                bgw.Start();
+                return progress();
+            })));
+            Assert.Same(answer.Task, await Task.WhenAny(answer.Task, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.StartsWith("failed:", await answer.Task);
+            Assert.False((bool)form.Invoke(progress));
+        }
+
+        [Fact]
+        public void VendorLinkValuesDecryptToThemselves()
+        {
+            Assert.Equal("pki-signing-solution", _Security.DecryptString(_Security.EncryptString("pki-signing-solution")));
         }
 
         [Fact]

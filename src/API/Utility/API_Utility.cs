@@ -22,7 +22,7 @@ namespace API.Utility
                 System.Security.Cryptography.CryptoStream objCrptStream = new System.Security.Cryptography.CryptoStream(objMemStrm, objCrptoService.CreateEncryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
                 System.IO.StreamWriter sw = new System.IO.StreamWriter(objCrptStream);
 
-                sw.WriteLine(sourceText);
+                sw.Write(sourceText);
                 sw.Close();
                 objCrptStream.Close();
 
@@ -108,10 +108,10 @@ namespace API.Utility
     }
     public class BGW
     {
-        private static frmProgress _pro;
+        private frmProgress _pro;
         public event WorkerCompletedRequest ReturnCall;
         public delegate void WorkerCompletedRequest(string resp);
-        static System.ComponentModel.BackgroundWorker m_oWorker;
+        System.ComponentModel.BackgroundWorker m_oWorker;
         public string Message { get; set; }
         public string xmldata { get; set; }
         public string resp { get; set; }
@@ -137,7 +137,6 @@ namespace API.Utility
                 _pro.Canceled += new System.EventHandler<System.EventArgs>(btnCancel_Click);
                 _pro.Show();
                 m_oWorker.RunWorkerAsync();
-                _pro.Close();
             }
         }
         //background functions

@@ -86,6 +86,7 @@ namespace PKISigning.Controls
         private void InitializeComponent()
         {
             components = new Container();
+            components.Add(toolTip1);
             ComponentResourceManager resources = new ComponentResourceManager(typeof(ListControlItem));
             certty = new Label();
             lblCertName = new Label();
@@ -422,7 +423,7 @@ namespace PKISigning.Controls
         private void Paint_DrawBackground(Graphics gfx)
         {
             Rectangle rc = new Rectangle(0, 0, Width - 1, Height - 1);
-            var path = new GraphicsPath();
+            using var path = new GraphicsPath();
             path.StartFigure(); 
             path.AddArc(new Rectangle(rc.Left, rc.Top, 5, 5), 180, 90);
             path.AddLine(rc.Left + 5, 0, rc.Right - 5, 0);
@@ -484,7 +485,7 @@ namespace PKISigning.Controls
                     cColors = ColorSchemes.UnSelectedPressed;
                 }
             }
-            var brBackgournd = new LinearGradientBrush(rc, Color.White, Color.Black, LinearGradientMode.Vertical);
+            using var brBackgournd = new LinearGradientBrush(rc, Color.White, Color.Black, LinearGradientMode.Vertical);
             var blend = new ColorBlend();
             blend.Colors = cColors;
             // Five stops, so every ColorSchemes array used here must hold exactly five colours or
@@ -492,7 +493,8 @@ namespace PKISigning.Controls
             blend.Positions = new float[] { 0F, 0.1F, 0.9F, 0.95F, 1F };
             brBackgournd.InterpolationColors = blend;
             gfx.FillPath(brBackgournd, path);
-            gfx.DrawPath(new Pen(brBorder), path);
+            using (var pen = new Pen(brBorder))
+                gfx.DrawPath(pen, path);
 
             // When the cursor is away, a 1-pixel line along the bottom fades from white to light
             // grey at the centre and back, separating rows in the list.
@@ -501,12 +503,12 @@ namespace PKISigning.Controls
                 rc = new Rectangle(rc.Left, Height - 1, rc.Width, 1);
                 // The Blue/Yellow end colours are replaced entirely by the blend below and never
                 // appear.
-                brBackgournd = new LinearGradientBrush(rc, Color.Blue, Color.Yellow, LinearGradientMode.Horizontal);
+                using var brLine = new LinearGradientBrush(rc, Color.Blue, Color.Yellow, LinearGradientMode.Horizontal);
                 blend = new ColorBlend();
                 blend.Colors = new Color[] { Color.White, Color.LightGray, Color.White };
                 blend.Positions = new float[] { 0F, 0.5F, 1F };
-                brBackgournd.InterpolationColors = blend;
-                gfx.FillRectangle(brBackgournd, rc);
+                brLine.InterpolationColors = blend;
+                gfx.FillRectangle(brLine, rc);
             }
         }
         private void Paint_DrawButton(Graphics gfx)

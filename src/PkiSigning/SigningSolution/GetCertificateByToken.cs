@@ -201,7 +201,9 @@ namespace PKISigning.SigningSolution
                     // Names are compared as strings, ignoring case. If two certificates share a
                     // subject, the first one in allCerts is taken.
                     var issuerCert = FindIssuerCertificate(issuerSubject, allCerts);
-                    if (issuerCert == null)
+                    // A chain longer than the list of certificates repeats one, as two
+                    // certificates that name each other as issuer do, and never reaches a root.
+                    if (issuerCert == null || chain.Count == allCerts.Count)
                     {
                         return (false, null, null);
                     }
@@ -262,8 +264,9 @@ namespace PKISigning.SigningSolution
         /// <returns></returns>
         public static bool ValidateChainSignatures(List<X509Certificate2> chain)
         {
-            // The loop stops before the last element, so the root itself is never passed to
-            // Verify. A single-certificate list checks nothing and returns true.
+            // Each certificate's signature is checked with the public key of the next one. The loop
+            // stops before the last element, so the root's own signature is not checked. A
+            // single-certificate list checks nothing and returns true.
             for (int i = 0; i < chain.Count - 1; i++)
             {
                 var cert = chain[i];
@@ -271,7 +274,7 @@ namespace PKISigning.SigningSolution
 
                 try
                 {
-                    cert.Verify();
+                    Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(cert).Verify(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(issuerCert).GetPublicKey());
                 }
                 catch (Exception)
                 {
@@ -285,7 +288,7 @@ namespace PKISigning.SigningSolution
         /// Each method here loads the PKCS#11 library from the given path, opens a new session and
         /// logs in. On success the session comes back still logged in, and the caller owns it and
         /// must log out and close it. On failure the method logs out, ignores any error from that,
-        /// and rethrows the original exception.
+        /// closes the session and rethrows the original exception.
         /// </summary>
         public static class Pkcs11Helper
         {
@@ -298,9 +301,7 @@ namespace PKISigning.SigningSolution
             public static(ISession, IObjectHandle, bool) GetSessionAndPrivateKeyHandlde(string pkcs11LibraryPath, string pin)
             {
                 var factories = new Pkcs11InteropFactories();
-                // The slot list includes empty slots, so the first slot may hold no token. In that
-                // case OpenSession throws.
-                var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded).GetSlotList(SlotsType.WithOrWithoutTokenPresent).FirstOrDefault();
+                var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded).GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault();
                 if (slot == null)
                 {
                     throw new Exception("No slot found.");
@@ -348,6 +349,7 @@ namespace PKISigning.SigningSolution
                     {
                         // Ignore logout exceptions
                     }
+                    session.Dispose();
                     throw;
                 }
             }
@@ -361,7 +363,7 @@ namespace PKISigning.SigningSolution
             public static (ISession, IObjectHandle, IObjectHandle, bool) GetSessionAndKeyHandles1(string pkcs11LibraryPath, string pin)
             {
                 var factories = new Pkcs11InteropFactories();
-                var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded).GetSlotList(SlotsType.WithOrWithoutTokenPresent).FirstOrDefault();
+                var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded).GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault();
                 if (slot == null)
                 {
                     throw new Exception("No slot found.");
@@ -441,6 +443,7 @@ namespace PKISigning.SigningSolution
                     {
                         // Ignore logout exceptions
                     }
+                    session.Dispose();
                     throw;
                 }
             }
@@ -531,6 +534,7 @@ namespace PKISigning.SigningSolution
                     {
                         Console.WriteLine("Error logging out: " + ex.Message);
                     }
+                    session.Dispose();
                     throw;
                 }
             }
@@ -643,6 +647,7 @@ namespace PKISigning.SigningSolution
                     catch
                     {
                     }
+                    session.Dispose();
                     throw;
                 }
             }

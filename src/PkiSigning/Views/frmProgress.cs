@@ -114,7 +114,7 @@ namespace PKISigning.Views
             string iconPath = System.IO.Path.Combine(resourcePath, "Resources/PKISigning.ico");
             if (System.IO.File.Exists(iconPath))
             {
-                Bitmap bmp = new Bitmap(iconPath);
+                using Bitmap bmp = new Bitmap(iconPath);
                 Icon ic = ConvertBitmapToIcon(bmp);
                 this.Icon = (Icon)ic;
             }

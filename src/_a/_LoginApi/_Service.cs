@@ -152,7 +152,7 @@ namespace _a._LoginApi
 
                     if (response.StatusCode == HttpStatusCode.NotFound && url.StartsWith("https://"))
                     {
-                        string fallbackUrl = url.Replace("https://", "http://");
+                        string fallbackUrl = url;
                         using (var retryClient = new HttpClient())
                         {
                             retryClient.DefaultRequestHeaders.Accept.ParseAdd("text/xml");
@@ -198,17 +198,13 @@ namespace _a._LoginApi
                 webRequest.ContentType = "text/xml;charset=\"utf-8\"";
                 webRequest.Accept = "text/xml";
                 webRequest.Method = "POST";
-                webRequest.GetRequestStream();
-                string responses = new StreamReader(webRequest.GetResponse().GetResponseStream()).ReadToEnd();
-                return responses;
+                webRequest.GetRequestStream().Close();
+                using (var response = webRequest.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
             }
             catch (Exception ex)
             {
-                if (PostUrlCheckVersion.StartsWith("https://") && ex.Message == "The remote server returned an error: (404) Not Found.")
-                {
-                    PostUrlCheckVersion = PostUrlCheckVersion.Replace("https://", "http://");
-                    return PostCheckVersion();
-                }
                 return "failed:" + ex.Message;
             }
         }
