@@ -28,9 +28,12 @@ namespace PKISigning
                     CreateNoWindow = true
                 };
 
-                using Process p = Process.Start(usbGetInfo);
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
+                string output;
+                using (Process p = Process.Start(usbGetInfo))
+                {
+                    output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                }
 
                 string watchdataPath = "/usr/lib/WatchData/ProxKey/lib/libwdpkcs_SignatureP11.so";
                 // Combining with "" just gives the Personal folder. The epass default is therefore

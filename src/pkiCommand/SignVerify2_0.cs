@@ -675,21 +675,23 @@ namespace pkiCommand
                 }
 
                 // Build the certificate chain using X509Chain
-                using X509Chain chain = new X509Chain();
-                chain.ChainPolicy = new X509ChainPolicy
+                using (X509Chain chain = new X509Chain())
                 {
-                    RevocationMode = X509RevocationMode.NoCheck, // Skip revocation check
-                    VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid // Ignore time validity
-                };
+                    chain.ChainPolicy = new X509ChainPolicy
+                    {
+                        RevocationMode = X509RevocationMode.NoCheck, // Skip revocation check
+                        VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid // Ignore time validity
+                    };
 
-                // Build the chain with the first certificate; a chain that does not build names no root
-                if (!chain.Build(chainList.FirstOrDefault()))
-                {
-                    return new List<X509Certificate2>();
+                    // Build the chain with the first certificate; a chain that does not build names no root
+                    if (!chain.Build(chainList.FirstOrDefault()))
+                    {
+                        return new List<X509Certificate2>();
+                    }
+
+                    // Return the certificates in the chain
+                    return chain.ChainElements.Cast<X509ChainElement>().Select(e => e.Certificate).ToList();
                 }
-
-                // Return the certificates in the chain
-                return chain.ChainElements.Cast<X509ChainElement>().Select(e => e.Certificate).ToList();
             }
             catch
             {

@@ -114,9 +114,11 @@ namespace PKISigning.Views
             string iconPath = System.IO.Path.Combine(resourcePath, "Resources/PKISigning.ico");
             if (System.IO.File.Exists(iconPath))
             {
-                using Bitmap bmp = new Bitmap(iconPath);
-                Icon ic = ConvertBitmapToIcon(bmp);
-                this.Icon = (Icon)ic;
+                using (Bitmap bmp = new Bitmap(iconPath))
+                {
+                    Icon ic = ConvertBitmapToIcon(bmp);
+                    this.Icon = (Icon)ic;
+                }
             }
             this.MaximizeBox = false;
             this.MinimizeBox = false;
