@@ -147,7 +147,7 @@ namespace PkiWinApi
                 X509Certificate2 certificate = new X509Certificate2(loc);
                 System.Security.Cryptography.RSACryptoServiceProvider cryptoServiceProvider =
                     (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
-                byte[] TestData = System.Text.Encoding.UTF8.GetBytes(text);
+                byte[] textBytes = System.Text.Encoding.UTF8.GetBytes(text);
                 string respon = "";
                 using (var aesm = new System.Security.Cryptography.AesManaged())
                 {
@@ -158,10 +158,10 @@ namespace PkiWinApi
                     using (var tr = aesm.CreateEncryptor())
                     {
                         var RSAformatter = new System.Security.Cryptography.RSAPKCS1KeyExchangeFormatter(cryptoServiceProvider);
-                        var encryptedKear = RSAformatter.CreateKeyExchange(aesm.Key, aesm.GetType());
+                        var encryptedKey = RSAformatter.CreateKeyExchange(aesm.Key, aesm.GetType());
                         byte[] EncryptedKeyLength = new byte[4];
                         byte[] IVLength = new byte[4];
-                        var encryptedkeyLenInt = encryptedKear.Length;
+                        var encryptedkeyLenInt = encryptedKey.Length;
                         EncryptedKeyLength = BitConverter.GetBytes(encryptedkeyLenInt);
                         var ivLenInt = aesm.IV.Length;
                         IVLength = BitConverter.GetBytes(ivLenInt);
@@ -170,7 +170,7 @@ namespace PkiWinApi
                         {
                             result1.Write(EncryptedKeyLength, 0, 4);
                             result1.Write(IVLength, 0, 4);
-                            result1.Write(encryptedKear, 0, encryptedkeyLenInt);
+                            result1.Write(encryptedKey, 0, encryptedkeyLenInt);
                             result1.Write(aesm.IV, 0, ivLenInt);
 
                             using (var cs = new System.Security.Cryptography.CryptoStream(result1, tr, System.Security.Cryptography.CryptoStreamMode.Write))
@@ -180,7 +180,7 @@ namespace PkiWinApi
                                 var blockSize = aesm.BlockSize / 8;
                                 var tempRead = new byte[blockSize];
                                 var index = 0;
-                                using (var msEncrypt = new System.IO.MemoryStream(TestData))
+                                using (var msEncrypt = new System.IO.MemoryStream(textBytes))
                                 {
 
                                     do

@@ -738,9 +738,9 @@ namespace SigningSolution
                     }
 
                     #region Check data in element and InputFile
-                    var _baase64Data = request.Elements("request").Select(nod => nod.Element("data").Value).FirstOrDefault();
-                    if (_baase64Data != null && _baase64Data != "") {
-                        pro.data = _baase64Data.Replace(" ", "+");
+                    var _base64Data = request.Elements("request").Select(nod => nod.Element("data").Value).FirstOrDefault();
+                    if (_base64Data != null && _base64Data != "") {
+                        pro.data = _base64Data.Replace(" ", "+");
                     }
                     if (string.IsNullOrEmpty(pro.data)) {
                         var inputFile = request.Element("request").Element("file").Elements("attribute").Where(nod => nod.Attribute("name").Value == "inputfile").Select(nod => nod.Value).FirstOrDefault();

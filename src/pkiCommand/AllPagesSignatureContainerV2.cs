@@ -65,13 +65,13 @@ namespace pkiCommand
                 PdfStamper stamper = appearance.Stamper;
                 PdfReader reader = stamper.Reader;
 
-                var itextspacedictinfo = new PdfDictionary();
+                var appearanceDict = new PdfDictionary();
                 var pagedata = new PdfDictionary();
                 if (appearance.GetAppearance() != null)
                 {
 
-                    itextspacedictinfo.Put(PdfName.N, appearance.GetAppearance().IndirectReference);
-                    pagedata.Put(PdfName.Ap, itextspacedictinfo);
+                    appearanceDict.Put(PdfName.N, appearance.GetAppearance().IndirectReference);
+                    pagedata.Put(PdfName.Ap, appearanceDict);
                 }
 
                 // A placeholder null object is written to claim the current indirect reference, so
@@ -89,10 +89,10 @@ namespace pkiCommand
                     // ends up in the empty catch.
                     if (signboxes.Any(a => a.PageNo == i))
                     {
-                        var hitenban = signboxes.Where(a => a.PageNo == i).ToList();
+                        var pageBoxes = signboxes.Where(a => a.PageNo == i).ToList();
 
                         int j = 0;
-                        foreach (var item in hitenban)
+                        foreach (var item in pageBoxes)
                         {
                             j++;
                             // The first box on the first box's page is skipped, so that one box
@@ -120,7 +120,7 @@ namespace pkiCommand
 
                                 // All widgets share the same normal appearance stream, so each
                                 // page shows the same visible signature.
-                                psig.Put(PdfName.Ap, itextspacedictinfo);
+                                psig.Put(PdfName.Ap, appearanceDict);
 
                                 psig.SetPage();
                                 stamper.AddAnnotation(psig, i);

@@ -138,9 +138,9 @@ namespace pkiCommand
                         string ca_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetIssuerFields(pkcs7.SigningCertificate).GetField("CN");
                         string valid_SIGNER = pkcs7.SigningCertificate.NotBefore.ToString();
                         string expiry_SIGNER = pkcs7.SigningCertificate.NotAfter.ToString();
-                        System.Security.Cryptography.X509Certificates.X509Certificate2 cert11 = new System.Security.Cryptography.X509Certificates.X509Certificate2(pkcs7.SigningCertificate.GetEncoded());
-                        string strOCSPCRL = verifyCRL_OCSP(cert11, pro);
-                        string sn_SIGNER = cert11.GetSerialNumberString();
+                        System.Security.Cryptography.X509Certificates.X509Certificate2 signerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(pkcs7.SigningCertificate.GetEncoded());
+                        string strOCSPCRL = verifyCRL_OCSP(signerCert, pro);
+                        string sn_SIGNER = signerCert.GetSerialNumberString();
                         strSignatures += ("<certificate>");
                         strSignatures += ("<publickey>" + System.Convert.ToBase64String(pkcs7.SigningCertificate.GetEncoded()) + "</publickey>");
                         strSignatures += "<attribute name='CN' >" + _Xml.CDDATA(name_SIGNER) + "</attribute>";
@@ -192,17 +192,17 @@ namespace pkiCommand
                     strSignatures = "<Signature>";
                     for (int i = 0; i < nodeList1.Count; ++i)
                     {
-                        X509Certificate2 cert11 = new X509Certificate2(Convert.FromBase64String(nodeList1[i].InnerText.Replace("\r\n", "").Replace(" ", "")));
-                        Org.BouncyCastle.X509.X509Certificate _cert = DotNetUtilities.FromX509Certificate(cert11);
+                        X509Certificate2 signerCert = new X509Certificate2(Convert.FromBase64String(nodeList1[i].InnerText.Replace("\r\n", "").Replace(" ", "")));
+                        Org.BouncyCastle.X509.X509Certificate _cert = DotNetUtilities.FromX509Certificate(signerCert);
                         string name_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(_cert).GetField("CN");
                         string ou_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(_cert).GetField("OU");
                         string o_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(_cert).GetField("O");
                         string email_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetSubjectFields(_cert).GetField("E");
                         string ca_SIGNER = iTextSharp.text.pdf.security.CertificateInfo.GetIssuerFields(_cert).GetField("CN");
-                        string sn_SIGNER = cert11.GetSerialNumberString();
-                        string valid_SIGNER = cert11.NotBefore.ToString();
-                        string expiry_SIGNER = cert11.NotAfter.ToString();
-                        string strOCSPCRL = verifyCRL_OCSP(cert11, pro);
+                        string sn_SIGNER = signerCert.GetSerialNumberString();
+                        string valid_SIGNER = signerCert.NotBefore.ToString();
+                        string expiry_SIGNER = signerCert.NotAfter.ToString();
+                        string strOCSPCRL = verifyCRL_OCSP(signerCert, pro);
                         strSignatures += ("<certificate>");
                         strSignatures += ("<publickey>" + System.Convert.ToBase64String(_cert.GetEncoded()) + "</publickey>");
                         strSignatures += "<attribute name='CN' >" + _Xml.CDDATA(name_SIGNER) + "</attribute>";
@@ -218,7 +218,7 @@ namespace pkiCommand
                         foreach (XmlElement element in nodeList)
                         {
                             verifyXml.LoadXml(element);
-                            strSignatures += ("<attribute name='SignatureVerify' >" + verifyXml.CheckSignature(cert11, true).ToString() + "</attribute>");
+                            strSignatures += ("<attribute name='SignatureVerify' >" + verifyXml.CheckSignature(signerCert, true).ToString() + "</attribute>");
                         }
                         strSignatures += ("</certificate>");
                     }

@@ -409,7 +409,7 @@ namespace pkiCommand
 
         public static X509Certificate2 SelectCertificate(X509Certificate2Collection cerpromts, ref SignProperties pro)
         {
-            X509Certificate2 cert12 = null;
+            X509Certificate2 selectedCert = null;
             var font = new System.Drawing.Font("Arial", 10);
 
             // Create a Form
@@ -465,29 +465,29 @@ namespace pkiCommand
                     // Show the form and check the result
                     if (inputData.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        cert12 = (X509Certificate2)listBoxCerts.SelectedItem;
-                        return cert12;
+                        selectedCert = (X509Certificate2)listBoxCerts.SelectedItem;
+                        return selectedCert;
                     }
                     else
                     {
                         pro.Error_Message = "User canceled the request.";
                         pro.Error_code = "OT-02";
                         pro.status = "failed";
-                        return cert12;
+                        return selectedCert;
                     }                   
                 }
             }
             else if (cerpromts.Count == 1)
             {
-                cert12 = cerpromts[0];
-                return cert12;
+                selectedCert = cerpromts[0];
+                return selectedCert;
             }
             else
             {
                 pro.Error_Message = "Error: Certificate not found!";
                 pro.Error_code = "CR-06";
                 pro.status = "failed";
-                return cert12;
+                return selectedCert;
             }
             
         }

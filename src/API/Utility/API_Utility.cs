@@ -154,8 +154,8 @@ namespace API.Utility
             }
             PkiWinApi.API api = new PkiWinApi.API();
             api.IsBeta = "false";
-            XElement XError = XElement.Parse(xmldata);
-            resp = api.Post(XError, CommandName);
+            XElement parameter = XElement.Parse(xmldata);
+            resp = api.Post(parameter, CommandName);
         }
         private void m_oWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {

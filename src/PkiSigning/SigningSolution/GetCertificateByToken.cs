@@ -298,7 +298,7 @@ namespace PKISigning.SigningSolution
             /// <param name="pkcs11LibraryPath"></param>
             /// <param name="pin"></param>
             /// <returns></returns>
-            public static(ISession, IObjectHandle, bool) GetSessionAndPrivateKeyHandlde(string pkcs11LibraryPath, string pin)
+            public static(ISession, IObjectHandle, bool) GetSessionAndPrivateKeyHandle(string pkcs11LibraryPath, string pin)
             {
                 var factories = new Pkcs11InteropFactories();
                 var slot = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded).GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault();
