@@ -198,7 +198,7 @@ public class _Utility
             {
                 dsc += b.ToString("X2");
             }
-            return dsc.ToString();
+            return dsc;
         }
     }
 
@@ -215,7 +215,7 @@ public class _Utility
             {
                 dsc += b.ToString("X2");
             }
-            return dsc.ToString();
+            return dsc;
         }
     }
     /// <summary>

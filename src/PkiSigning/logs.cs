@@ -12,10 +12,6 @@ namespace PKISigning
     {
         private static string GetLogDirectoryPath()
         {
-            // Get the directory of the current executable
-            string exeDirectory = Path.GetDirectoryName(
-                Assembly.GetEntryAssembly().Location
-            );
             // Define the full path for the Logs folder
             string logDir = Path.Combine(SystemInfo.CacheDir, "Logs");
 

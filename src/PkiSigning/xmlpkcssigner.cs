@@ -106,9 +106,7 @@ namespace PkiSigning
                 // Update the reference's digest value
                 if (output.CanSeek) output.Position = 0;
 
-                byte[] hash;
-                hash = SHA256.Create().ComputeHash(output);
-                reference.DigestValue = hash;
+                reference.DigestValue = SHA256.Create().ComputeHash(output);
             }
         }
         /// <summary>
@@ -384,9 +382,8 @@ namespace PkiSigning
                     x509);
 
                 // 3. Sign it using HSM
-                byte[] signature;
                 IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
-                signature = session.Sign(mechanism, privateKey, canonicalBytes);
+                byte[] signature = session.Sign(mechanism, privateKey, canonicalBytes);
 
                 string signatureBase64 = Convert.ToBase64String(signature);
 

@@ -112,9 +112,7 @@ namespace PkiWinApi
 
                 XmlDocument soapEnvelopeXml = new XmlDocument();
                 soapEnvelopeXml.XmlResolver = null;
-                var soap = xmlData;
-
-                soapEnvelopeXml.LoadXml(soap);
+                soapEnvelopeXml.LoadXml(xmlData);
 
                 webRequest.Accept = "text/xml";
                 webRequest.Method = "POST";
@@ -123,7 +121,7 @@ namespace PkiWinApi
                 {
                     using (var writer = new StreamWriter(stream))
                     {
-                        writer.Write(soap);
+                        writer.Write(xmlData);
                     }
                 }
                 using (var response = webRequest.GetResponse())

@@ -54,7 +54,6 @@ namespace SigningSolution
             try {
                 HttpListenerContext context =await listener.GetContextAsync ();
 
-                _ = context.Request.RawUrl;
                 string response = ProcessRequest (context);
                 var buffer = Encoding.UTF8.GetBytes (response);
 
@@ -569,8 +568,7 @@ namespace SigningSolution
 
  
                 if (request.Element("request").Element("file") != null) { 
-                    string _fileType = request.Element("request").Element("file").Elements("attribute").Where(nod => nod.Attribute("name").Value == "type").Select(nod => nod.Value).FirstOrDefault();
-                    fileType = _fileType;
+                    fileType = request.Element("request").Element("file").Elements("attribute").Where(nod => nod.Attribute("name").Value == "type").Select(nod => nod.Value).FirstOrDefault();
                 }
 
                 if (!pkiCommand.pkisupport.IsValidFileType(fileType, cmd)) {
@@ -677,8 +675,8 @@ namespace SigningSolution
                                     Console.WriteLine("testw");
                                     string[] co_Ordinates = pdfNew.cood.Split(',');
                                     if (co_Ordinates.Length == 2 && int.TryParse(co_Ordinates[0], out int x1) && int.TryParse(co_Ordinates[1], out int y1)) {
-                                        coordinate.x = int.Parse(co_Ordinates[0]);
-                                        coordinate.y = int.Parse(co_Ordinates[1]);
+                                        coordinate.x = x1;
+                                        coordinate.y = y1;
                                     } else
                                         valid = false;
 
@@ -721,8 +719,7 @@ namespace SigningSolution
                     }
 
                 } else {
-                    var _outputFile = request.Element("request").Element("file").Elements("attribute").Where(nod => nod.Attribute("name").Value == "outputfile").Select(nod => nod.Value).FirstOrDefault();
-                    pro.outputfile = _outputFile;
+                    pro.outputfile = request.Element("request").Element("file").Elements("attribute").Where(nod => nod.Attribute("name").Value == "outputfile").Select(nod => nod.Value).FirstOrDefault();
                     if (!string.IsNullOrEmpty(pro.outputfile)) {
                         var _directory = _m._IO.DirectoryFromFile(pro.outputfile);
                         if (!Directory.Exists(_directory)) {

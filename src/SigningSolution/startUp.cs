@@ -193,7 +193,6 @@ namespace SigningSolution
                 );
                 string resp = task.Result;
                 XDocument doc1 = XDocument.Parse(resp);
-                XNode rootNode = doc1.Root;
                 resp = doc1.Root.Value;
 
                 if (resp.StartsWith("success:"))

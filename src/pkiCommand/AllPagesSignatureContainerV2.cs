@@ -58,8 +58,6 @@ namespace pkiCommand
             // page widgets.
             try
             {
-                StringBuilder str = new StringBuilder();
-
                 signDic.Put(PdfName.Filter, new PdfName("Adobe.PPKMS"));
                 signDic.Put(PdfName.Subfilter, new PdfName("adbe.pkcs7.detached"));
                 PdfStamper stamper = appearance.Stamper;
@@ -100,7 +98,7 @@ namespace pkiCommand
                             // same signature value.
                             if (i != signboxes.FirstOrDefault().PageNo || j != 1)
                             {
-                                Rectangle rect = new Rectangle((float)item.x1, (float)item.y1, (float)item.x2, (float)item.y2);
+                                Rectangle rect = new Rectangle(item.x1, item.y1, item.x2, item.y2);
                                 PdfFormField psig = PdfFormField.CreateSignature(stamper.Writer);
 
 

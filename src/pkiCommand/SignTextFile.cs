@@ -32,8 +32,6 @@ namespace pkiCommand
             var (session, privateKeyHandle, certificateHandle) = Pkcs11Helper.GetSessionAndKeyHandlesByCertificate(pkcs11LibraryPath, pin, x509);
             string certificateselectedcn = xmlpkcssigner.FindCertificateLabel(session, x509);
 
-            string signTextData = "";
-
             try
             {
 
@@ -77,7 +75,6 @@ namespace pkiCommand
                 // Builds the issuer chain for x509 from the token's certificates. Only chain is
                 // used below.
                 var (isValidChain, chain,parentcert) = GetCertificateByToken.ValidateCertificateChain(x509, object_certificates);
-                var bouncyCastleChain = chain.Select(c => new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(c.RawData)).ToList();
 
 
                 // Create SignerInfoGenerator
@@ -119,9 +116,7 @@ namespace pkiCommand
 
                 // Combine original data with signature in PKCS7 format
                 string signedContent = decodedTextToSign + Environment.NewLine + "--BEGIN PKCS7--" + Environment.NewLine + Convert.ToBase64String(signedData) + Environment.NewLine + "--END PKCS7--";
-                string base64signedData = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signedContent));
-
-                return base64signedData;
+                return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signedContent));
 
             }
             catch (Exception ex)
@@ -225,7 +220,6 @@ namespace pkiCommand
                                 });
                             }
                             var (isValidChain, chain, parentcert) = GetCertificateByToken.ValidateCertificateChain(x509, object_certificates);
-                            var bouncyCastleChain = chain.Select(c => new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(c.RawData)).ToList();
 
 
                             // Create SignerInfoGenerator
@@ -385,7 +379,6 @@ namespace pkiCommand
                             }
 
                             var (isValidChain, chain, parentcert) = GetCertificateByToken.ValidateCertificateChain(x509, object_certificates);
-                            var bouncyCastleChain = chain.Select(c => new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(c.RawData)).ToList();
 
                             string hashAlgorithm = "SHA-256";
                             // Used here only to report "RSA" to SetExternalDigest. Its Sign method
@@ -418,9 +411,7 @@ namespace pkiCommand
             }
             catch (Exception ex)
             {
-                string errorMessage = "ERROR: " + ex.Message;
-
-                return errorMessage;
+                return "ERROR: " + ex.Message;
             }
         }
 

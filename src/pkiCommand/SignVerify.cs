@@ -45,7 +45,6 @@ namespace pkiCommand
                 pro.Error_Message = er.Message;
                 pro.Error_code = "";
                 pro.status = "failed";
-                pro.txn = pro.txn;
                 return -1;
             }
             return 0;

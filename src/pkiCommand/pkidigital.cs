@@ -70,8 +70,7 @@ namespace pkiCommand
             var mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
 
             // Perform the signature operation
-            byte[] signature = session.Sign(mechanism, privateKey, digestInfo);
-            return signature;
+            return session.Sign(mechanism, privateKey, digestInfo);
         }
 
         /// <summary>

@@ -37,7 +37,6 @@ namespace PKISigning.SigningSolution
         /// <returns></returns>
         public static List<CertificateKeyPair> EnumerateCertificatesAndKeys(IPkcs11Library pkcs11, string slotPin)
         {
-            SignProperties prop = new SignProperties();
             // Returns null only when login fails. When no token is present, or when a later step
             // throws, it returns an empty or partial list instead, because the outer catch
             // swallows the error and keeps the pairs found so far.

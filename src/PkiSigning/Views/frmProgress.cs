@@ -116,8 +116,7 @@ namespace PKISigning.Views
             {
                 using (Bitmap bmp = new Bitmap(iconPath))
                 {
-                    Icon ic = ConvertBitmapToIcon(bmp);
-                    this.Icon = (Icon)ic;
+                    this.Icon = ConvertBitmapToIcon(bmp);
                 }
             }
             this.MaximizeBox = false;

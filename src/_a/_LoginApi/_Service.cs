@@ -152,7 +152,6 @@ namespace _a._LoginApi
 
                     if (response.StatusCode == HttpStatusCode.NotFound && url.StartsWith("https://"))
                     {
-                        string fallbackUrl = url;
                         using (var retryClient = new HttpClient())
                         {
                             retryClient.DefaultRequestHeaders.Accept.ParseAdd("text/xml");
@@ -160,7 +159,7 @@ namespace _a._LoginApi
                             retryClient.Timeout = TimeSpan.FromSeconds(100);
 
                             var retryContent = new StringContent(soap, Encoding.UTF8, "text/xml");
-                            HttpResponseMessage retryResponse = await retryClient.PostAsync(fallbackUrl, retryContent);
+                            HttpResponseMessage retryResponse = await retryClient.PostAsync(url, retryContent);
 
                             if (retryResponse.IsSuccessStatusCode)
                             {
