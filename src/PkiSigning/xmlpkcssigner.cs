@@ -203,10 +203,10 @@ namespace PkiSigning
         /// </summary>
         private static byte[] ComputeDigest(XmlDocument xmlDoc, string digestMethod)
         {
-            // 1. Clone the document to avoid modifying the original
+            // Clone the document to avoid modifying the original
             XmlDocument clonedDoc = (XmlDocument)xmlDoc.Clone();
 
-            // 2. Remove the Signature element if it exists (optional)
+            // Remove the Signature element if it exists (optional)
             var ns = new XmlNamespaceManager(clonedDoc.NameTable);
             ns.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
             // Only the first ds:Signature in document order is removed here.
@@ -214,17 +214,17 @@ namespace PkiSigning
             if (sigNode != null)
                 sigNode.ParentNode.RemoveChild(sigNode);
 
-            // 3. Apply Enveloped Signature Transform
+            // Apply Enveloped Signature Transform
             var envelopedTransform = new XmlDsigEnvelopedSignatureTransform();
             envelopedTransform.LoadInput(clonedDoc);
             var doc = envelopedTransform.GetOutput();
 
-            // 4. Apply exclusive C14N Transform to canonicalize
+            // Apply exclusive C14N Transform to canonicalize
             var c14nTransform = new XmlDsigExcC14NTransform();
             c14nTransform.LoadInput(doc);
             Stream stream = (Stream)c14nTransform.GetOutput(typeof(Stream));
 
-            // 5. Compute the digest
+            // Compute the digest
             if (digestMethod == "http://www.w3.org/2001/04/xmlenc#sha256")
             {
                 return SHA256.Create().ComputeHash(stream);
@@ -381,7 +381,7 @@ namespace PkiSigning
                     pkiCommand.pkisupport.pin,
                     x509);
 
-                // 3. Sign it using HSM
+                // Sign it using HSM
                 IMechanism mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
                 byte[] signature = session.Sign(mechanism, privateKey, canonicalBytes);
 
@@ -672,7 +672,7 @@ namespace PkiSigning
             doc.PreserveWhitespace = true;
             doc.Load(xmlPath);
 
-            // Step 1: Canonicalize the XML
+            // Canonicalize the XML
             string canonicalXml;
             using (var stream = new MemoryStream())
             {
@@ -682,10 +682,10 @@ namespace PkiSigning
                 canonicalXml = new StreamReader(canonical).ReadToEnd();
             }
 
-            // Step 2: Get the canonicalized bytes
+            // Get the canonicalized bytes
             byte[] canonicalBytes = Encoding.UTF8.GetBytes(canonicalXml);
 
-            // Step 3: Load HSM library
+            // Load HSM library
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             byte[] signature;
 
@@ -707,7 +707,7 @@ namespace PkiSigning
                     }
                     session.Login(CKU.CKU_USER, pin);
 
-                    // Step 4: Find the private key by label
+                    // Find the private key by label
                     var privateKeyTemplate = new List<IObjectAttribute>
                 {
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, keyLabel),
@@ -725,7 +725,7 @@ namespace PkiSigning
                 }
             }
 
-            // Step 5: Convert and insert signature into XML (basic signature element only)
+            // Convert and insert signature into XML (basic signature element only)
             string signatureBase64 = Convert.ToBase64String(signature);
 
             XmlElement signatureElement = doc.CreateElement("Signature");
@@ -747,7 +747,7 @@ namespace PkiSigning
             // at load time.
             xmlDoc.PreserveWhitespace = true;
 
-            // Step 1: Extract the <Signature> node
+            // Extract the <Signature> node
             XmlNode signatureNode = xmlDoc.GetElementsByTagName("Signature").Cast<XmlNode>().FirstOrDefault();
             if (signatureNode == null)
                 throw new Exception("<Signature> element not found in XML");
@@ -758,10 +758,10 @@ namespace PkiSigning
 
             byte[] signatureBytes = Convert.FromBase64String(sigValueElem.InnerText);
 
-            // Step 2: Remove the <Signature> node before canonicalization
+            // Remove the <Signature> node before canonicalization
             signatureNode.ParentNode.RemoveChild(signatureNode);
 
-            // Step 3: Canonicalize the rest of the XML (same as used in HSM signing)
+            // Canonicalize the rest of the XML (same as used in HSM signing)
             string canonicalXml;
             using (var stream = new MemoryStream())
             {
@@ -773,7 +773,7 @@ namespace PkiSigning
 
             byte[] canonicalBytes = Encoding.UTF8.GetBytes(canonicalXml);
 
-            // Step 4: Load HSM library and find public key
+            // Load HSM library and find public key
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded))
             {
@@ -819,7 +819,7 @@ namespace PkiSigning
             xmlDoc.PreserveWhitespace = true;
             xmlDoc.Load(signedXmlPath);
 
-            // Step 1: Extract <SignatureValue>
+            // Extract <SignatureValue>
             XmlNode signatureNode = xmlDoc.GetElementsByTagName("Signature").Cast<XmlNode>().FirstOrDefault();
             if (signatureNode == null)
                 throw new Exception("<Signature> element not found in XML");
@@ -830,10 +830,10 @@ namespace PkiSigning
 
             byte[] signatureBytes = Convert.FromBase64String(sigValueElem.InnerText);
 
-            // Step 2: Remove <Signature> node before canonicalization
+            // Remove <Signature> node before canonicalization
             signatureNode.ParentNode.RemoveChild(signatureNode);
 
-            // Step 3: Canonicalize (same as HSM signing)
+            // Canonicalize (same as HSM signing)
             string canonicalXml;
             using (var stream = new MemoryStream())
             {
@@ -845,7 +845,7 @@ namespace PkiSigning
 
             byte[] canonicalBytes = Encoding.UTF8.GetBytes(canonicalXml);
 
-            // Step 4: Load HSM and find public key
+            // Load HSM and find public key
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11LibraryPath, AppType.MultiThreaded))
             {

@@ -244,7 +244,7 @@ namespace SigningSolution
                         case "pkinetworkfilesignencsign":
                             // sign -> encrypt -> sign
 
-                            // 1. siging
+                            // Signing
                             if (string.IsNullOrEmpty(pro.inputfile)) {
                                 filepath = ShowFileDialogWithZenity();
                             } else {
@@ -263,11 +263,11 @@ namespace SigningSolution
                             pro.CertDetail.TC = "SG"; // Signing
                             pkiCommand.DocSigner.SigningAsync(ref pro);
 
-                            // 2. Encryption
+                            // Encryption
                             pro.CertDetail.TC = "EN"; // Encryption
                             pkiCommand.EncryptDecrypt.EncryptFile(ref pro);
 
-                            // 3. Signing
+                            // Signing
                             pro.CertDetail.TC = "SG"; // Signing
                             pkiCommand.DocSigner.SigningAsync(ref pro);
 
@@ -277,16 +277,16 @@ namespace SigningSolution
 
                         case "pkinetworksignencsign":
 
-                            // 1. siging
+                            // Signing
 
                             pro.CertDetail.TC = "SG"; // Signing
                             pkiCommand.DocSigner.SigningAsync(ref pro);
 
-                            // 2. Encryption
+                            // Encryption
                             pro.CertDetail.TC = "EN"; // Encryption
                             pkiCommand.EncryptDecrypt.EncryptFile(ref pro);
 
-                            // 3. Signing
+                            // Signing
                             pro.CertDetail.TC = "SG"; // Signing
                             pkiCommand.DocSigner.SigningAsync(ref pro);
                             result = pkiCommand.pkisupport.CreateReturnXml(pro);

@@ -109,8 +109,7 @@ namespace pkiCommand
                                 psig.Put(PdfName.T, new PdfString(appearance.FieldName + "-" + i.ToString() + "-" + j.ToString()));
 
                                 psig.Put(PdfName.V, dictindNumberliteral);
-                                // 132 is Print (4) plus Locked (128).
-                                psig.Put(PdfName.F, new PdfNumber(132));
+                                psig.Put(PdfName.F, new PdfNumber(PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED));
 
                                 psig.SetWidget(rect, null);
 

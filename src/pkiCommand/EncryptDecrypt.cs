@@ -37,16 +37,16 @@ namespace pkiCommand
 
                 using (var myaes = new AesManaged())
                 {
-                    // 5. Set Key Size, Block Size, and Cipher Mode.
+                    // Set Key Size, Block Size, and Cipher Mode.
                     myaes.KeySize = 256;
                     myaes.BlockSize = 128;
                     myaes.Mode = CipherMode.CBC;
-                    // 4. Generate the AES key and Initial Vector (IV)
+                    // Generate the AES key and Initial Vector (IV)
                     myaes.GenerateKey();
                     // A fresh key and IV are made for every call. Both reach the reader only
                     // through the header: the key wrapped with RSA, the IV in clear.
                     myaes.GenerateIV();
-                    // 6. RSA encrypt key exchange information added to the Header.
+                    // RSA encrypt key exchange information added to the Header.
                     byte[] keyEx = new RSAPKCS1KeyExchangeFormatter(cert).CreateKeyExchange(myaes.Key);
                     byte[] lenK = BitConverter.GetBytes(keyEx.Length);
                     byte[] lenIV = BitConverter.GetBytes(myaes.IV.Length);
@@ -181,7 +181,7 @@ namespace pkiCommand
             string encryptedText = "";
             using (AesManaged myAes = new AesManaged())
             {
-                // 5. Set Key Size, Block Size, and Cipher Mode.
+                // Set Key Size, Block Size, and Cipher Mode.
                 myAes.KeySize = 256;
                 myAes.BlockSize = 128;
                 myAes.Mode = CipherMode.CBC;

@@ -22,7 +22,6 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.Security;
-using static System.Collections.Specialized.BitVector32;
 
 
 namespace pkiCommand
